@@ -89,7 +89,7 @@ namespace BelnoFen.GameEngine.Common.Extensions
             }
         }
 
-        public static byte[] ReadAllBytes(this BinaryReader reader, int? knownLength)
+        public static byte[] ReadAllBytes(this BinaryReader reader, int? knownLength = null)
         {
             // Everything the reader yields is collected until Read returns 0, and the ToArray
             // result is what outlives the using block that disposes the pooled stream.

@@ -59,7 +59,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
                     if (UnityAssembly != null)
                     {
                         // add unity assembly
-                        list = list.ConcatOne(UnityAssembly).Distinct();
+                        list = list.ConcatOne(UnityAssembly).Distinct().ToList();
                     }
 
                     cachedGameRelatedAssemblies = list.ToArray();

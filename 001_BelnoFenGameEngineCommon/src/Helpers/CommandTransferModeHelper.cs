@@ -55,6 +55,16 @@ namespace BelnoFen.GameEngine.Common.Helpers
             commandTransferModeDict = dictionary;
         }
 
+        public static void GetMessageConfiguration(
+            object commandName,
+            out NetDeliveryMethod netDeliveryMethod,
+            out int sequenceChannel)
+        {
+            var transferMode = commandTransferModeDict[commandName];
+            netDeliveryMethod = transferMode.NetDeliveryMethod;
+            sequenceChannel = transferMode.SequenceChannel;
+        }
+
         /// <summary>
         /// Immutable pair of delivery method and sequence channel for one command.
         /// </summary>

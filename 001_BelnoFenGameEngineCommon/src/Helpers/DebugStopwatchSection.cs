@@ -6,15 +6,15 @@ using System;
 using System.Diagnostics;
 using BelnoFen.GameEngine.Common.Logging;
 
-namespace BelnoFen.GameEngine.Common.Helpers
+namespace BelnoFen.GameEngine.Common.Utils
 {
-    public class DebugStopwatchSection : IDisposable
+    public class DebugMeasurementSection : IDisposable
     {
         public readonly string Key;
 
         private readonly Stopwatch timer;
 
-        public DebugStopwatchSection(string key)
+        public DebugMeasurementSection(string key)
         {
             this.Key = key;
             timer = new Stopwatch();

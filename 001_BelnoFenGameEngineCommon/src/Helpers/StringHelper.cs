@@ -8,7 +8,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
 {
     public static class StringHelper
     {
-        public static string GetUtf8StringWithoutBOM(byte[] data)
+        public static string GetUtf8StringWithoutBOM(this byte[] data)
         {
             string contents;
             //Check for utf8 BOM and skip it when it exists

@@ -32,7 +32,7 @@ namespace BelnoFen.GameEngine.Common.Mods
             {
                 this.ModId = xEl.Element("mod_id").Value;
                 // ToByteWithDefault is given 0 as the fallback for is_core_mod.
-                this.isCoreMod = xEl.Element("is_core_mod").ToByteWithDefault(0) == 1;
+                this.isCoreMod = new XElementWrapper(xEl).Element("is_core_mod").ToByteWithDefault(0) == 1;
                 this.FullPath = xEl.Element("path").Value;
                 return;
             }

@@ -351,10 +351,10 @@ namespace BelnoFen.GameEngine.Common.Xml
                 }
 
                 // Specific external code can declare that null value is valid for the field
-                var isNullValueAllowed =
+                var isFieldNullValueAllowed =
                     fieldInfo.GetCustomAttributes(typeof(XmlAllowNullValue), true).Length != 0;
 
-                if (!IsValid(fieldInfo.GetValue(obj), fieldInfo.Name, isNullValueAllowed))
+                if (!IsValid(fieldInfo.GetValue(obj), fieldInfo.Name, isFieldNullValueAllowed))
                 {
                     valid = false;
                 }
@@ -380,11 +380,11 @@ namespace BelnoFen.GameEngine.Common.Xml
                 }
 
                 // Specific external code can declare that null value is valid for the field
-                var isNullValueAllowed =
+                var isPropertyNullValueAllowed =
                     propertyInfo.GetCustomAttributes(typeof(XmlAllowNullValue), true).Length != 0;
 
                 var val = propertyInfo.GetValue(obj);
-                if (!IsValid(val, propertyInfo.Name, isNullValueAllowed))
+                if (!IsValid(val, propertyInfo.Name, isPropertyNullValueAllowed))
                 {
                     valid = false;
                 }

@@ -20,7 +20,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Core
         public readonly string StatId;
 
         public CommandSetStatDelta([NotNull] string statId, int delta)
-            : base(CommandNameCore.SetStat)
+            : base(CommandNameCore.SetStatDelta)
         {
             this.StatId = statId;
             this.Delta = delta;

@@ -16,7 +16,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Initializes a new instance of the <see cref="CommandMasterAuthorize"/> class.
         /// </summary>
         public CommandMasterAuthorize(string masterToken)
-            : base(CommandNameMaster.MasterAuthorize)
+            : base(CommandNameMaster.Authorize)
         {
             this.MasterToken = masterToken;
         }

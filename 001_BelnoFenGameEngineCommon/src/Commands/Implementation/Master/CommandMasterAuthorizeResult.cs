@@ -15,7 +15,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Initializes a new instance of the <see cref="CommandMasterAuthorizeResult"/> class.
         /// </summary>
         public CommandMasterAuthorizeResult()
-            : base(CommandNameMaster.MasterAuthorizeResult)
+            : base(CommandNameMaster.AuthorizeResult)
         {
             this.ErrorCode = MasterLoginErrorCode.None;
         }
@@ -24,7 +24,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Initializes a new instance of the <see cref="CommandMasterAuthorizeResult"/> class.
         /// </summary>
         public CommandMasterAuthorizeResult(MasterLoginErrorCode errorCode)
-            : base(CommandNameMaster.MasterAuthorizeResult)
+            : base(CommandNameMaster.AuthorizeResult)
         {
             this.ErrorCode = errorCode;
         }

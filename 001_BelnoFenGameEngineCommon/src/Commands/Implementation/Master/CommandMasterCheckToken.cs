@@ -16,7 +16,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Initializes a new instance of the <see cref="CommandMasterCheckToken"/> class.
         /// </summary>
         public CommandMasterCheckToken(string connectionToken)
-            : base(CommandNameMaster.MasterCheckToken)
+            : base(CommandNameMaster.CheckToken)
         {
             this.ConnectionToken = connectionToken;
         }

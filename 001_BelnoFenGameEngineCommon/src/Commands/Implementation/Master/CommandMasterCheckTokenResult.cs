@@ -25,7 +25,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
             ulong userId,
             string userName,
             string publicKeyClient)
-            : base(CommandNameMaster.MasterCheckTokenResult)
+            : base(CommandNameMaster.CheckTokenResult)
         {
             this.ConnectionToken = connectionToken;
             this.IsAuthenticated = isAuthenticated;

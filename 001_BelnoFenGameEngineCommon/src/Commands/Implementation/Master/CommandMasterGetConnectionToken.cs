@@ -16,7 +16,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Initializes a new instance of the <see cref="CommandMasterGetConnectionToken"/> class.
         /// </summary>
         public CommandMasterGetConnectionToken(string serverHost, ushort serverPort)
-            : base(CommandNameMaster.MasterGetConnectionToken)
+            : base(CommandNameMaster.GetConnectionToken)
         {
             this.ServerHost = serverHost;
             this.ServerPort = serverPort;

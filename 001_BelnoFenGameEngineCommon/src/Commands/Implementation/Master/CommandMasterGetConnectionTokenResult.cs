@@ -22,7 +22,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
             bool isAllowed,
             string connectionToken,
             string privateKeyClient)
-            : base(CommandNameMaster.MasterGetConnectionTokenResult)
+            : base(CommandNameMaster.GetConnectionTokenResult)
         {
             this.IsAuthenticated = isAuthenticated;
             this.IsAllowed = isAllowed;

@@ -16,7 +16,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly string GameKey;
 
         public CommandMasterGetPublicServersList([NotNull] string gameKey)
-            : base(CommandNameMaster.MasterGetPublicServersList)
+            : base(CommandNameMaster.GetPublicServersList)
         {
             this.GameKey = gameKey;
         }

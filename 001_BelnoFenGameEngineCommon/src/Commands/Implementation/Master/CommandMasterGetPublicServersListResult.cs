@@ -101,7 +101,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly IList<PublicServerInfo> Servers;
 
         public CommandMasterGetPublicServersListResult([NotNull] IList<PublicServerInfo> servers)
-            : base(CommandNameMaster.MasterGetPublicServersListResult)
+            : base(CommandNameMaster.GetPublicServersListResult)
         {
             this.Servers = servers;
         }

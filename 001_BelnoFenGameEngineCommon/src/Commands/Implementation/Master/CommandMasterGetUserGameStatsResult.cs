@@ -37,7 +37,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public CommandMasterGetUserGameStatsResult(
             [NotNull] string[] achievementsIds,
             [NotNull] GameStat[] stats)
-            : base(CommandNameMaster.MasterGetUserGameStatsResult)
+            : base(CommandNameMaster.GetUserGameStatsResult)
         {
             this.AchievementsIds = achievementsIds;
             this.Stats = stats;

@@ -17,7 +17,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly byte[] MasterLoginRequestData;
 
         public CommandMasterLogin([NotNull] byte[] masterLoginRequestData)
-            : base(CommandNameMaster.MasterLogin)
+            : base(CommandNameMaster.Login)
         {
             this.MasterLoginRequestData = masterLoginRequestData;
         }

@@ -22,7 +22,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly MasterTokenFile? MasterTokenFile;
 
         public CommandMasterLoginResult([NotNull] MasterTokenFile masterTokenFile)
-            : base(CommandNameMaster.MasterLoginResult)
+            : base(CommandNameMaster.LoginResult)
         {
             this.MasterTokenFile = masterTokenFile;
             this.ErrorCode = MasterLoginErrorCode.None;
@@ -32,7 +32,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         /// Leaves MasterTokenFile null. Pass a code other than None here, because Serialize writes
         /// a token whenever the code is None.
         /// </summary>
-        public CommandMasterLoginResult(MasterLoginErrorCode errorCode) : base(CommandNameMaster.MasterLoginResult)
+        public CommandMasterLoginResult(MasterLoginErrorCode errorCode) : base(CommandNameMaster.LoginResult)
         {
             this.ErrorCode = errorCode;
         }

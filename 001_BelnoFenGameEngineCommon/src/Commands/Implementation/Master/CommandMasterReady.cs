@@ -12,7 +12,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
     public class CommandMasterReady : BaseCommand<CommandNameMaster>
     {
         public CommandMasterReady()
-            : base(CommandNameMaster.MasterReady)
+            : base(CommandNameMaster.Ready)
         {
         }
 

@@ -48,7 +48,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
             [NotNull] string declaredHost,
             ushort port,
             [NotNull] IList<string> internalHostnames)
-            : base(CommandNameMaster.MasterRegisterPublicServer)
+            : base(CommandNameMaster.RegisterPublicServer)
         {
             this.GameVersionId = gameVersionId;
 

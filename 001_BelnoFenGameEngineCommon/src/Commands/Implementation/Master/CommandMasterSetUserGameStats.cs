@@ -53,7 +53,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public CommandMasterSetUserGameStats(
             [NotNull] GameAchievementDelta[] achievementsDelta,
             [NotNull] GameStatDelta[] statsDelta)
-            : base(CommandNameMaster.MasterSetUserGameStats)
+            : base(CommandNameMaster.SetUserGameStats)
         {
             this.AchievementsDelta = achievementsDelta;
             this.StatsDelta = statsDelta;

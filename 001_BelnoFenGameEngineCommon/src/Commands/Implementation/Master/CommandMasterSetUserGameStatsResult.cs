@@ -15,7 +15,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly bool IsSuccess;
 
         public CommandMasterSetUserGameStatsResult(bool isSuccess)
-            : base(CommandNameMaster.MasterSetUserGameStatsResult)
+            : base(CommandNameMaster.SetUserGameStatsResult)
         {
             this.IsSuccess = isSuccess;
         }

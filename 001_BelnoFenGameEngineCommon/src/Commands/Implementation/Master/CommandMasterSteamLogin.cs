@@ -19,7 +19,7 @@ namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
         public readonly byte[] SteamEncryptedTicket;
 
         public CommandMasterSteamLogin([NotNull] string gameKey, byte[] steamEncryptedTicket)
-            : base(CommandNameMaster.MasterSteamLogin)
+            : base(CommandNameMaster.SteamLogin)
         {
             this.GameKey = gameKey;
             this.SteamEncryptedTicket = steamEncryptedTicket;

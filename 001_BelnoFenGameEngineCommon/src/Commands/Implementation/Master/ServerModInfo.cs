@@ -4,7 +4,7 @@
  * flag, and the ulong id only when the flag is set.
  */
 using BelnoFen.GameEngine.Common.DataStructures;
-using BelnoFen.GameEngine.Common.Mods.XmlModDescription;
+using static BelnoFen.GameEngine.Common.Mods.XmlModDescription;
 using JetBrains.Annotations;
 
 namespace BelnoFen.GameEngine.Common.Commands.Implementation.Master
