@@ -16,8 +16,8 @@ using BelnoFen.GameEngine.Common.Extensions;
 using BelnoFen.GameEngine.Common.Helpers;
 using BelnoFen.GameEngine.Common.Primitives;
 using BelnoFen.GameEngine.Common.Xml;
-using SharpCompress.Archive;
-using SharpCompress.Archive.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
 using SharpCompress.Common.Zip;
 using static BelnoFen.GameEngine.Common.Logging.LoggerHelper;
@@ -664,7 +664,7 @@ namespace BelnoFen.GameEngine.Common.Mods
         private static XDocument LoadModDescriptionXDocFromZipFile(string path)
         {
             using (var fs = File.OpenRead(path))
-            using (var zipFile = ZipArchive.Open(fs, Options.None, null))
+            using (var zipFile = ZipArchive.Open(fs))
             {
                 var entry = zipFile.Entries
                                    .First(e => e.Key == ModHeaderXmlFileName);
