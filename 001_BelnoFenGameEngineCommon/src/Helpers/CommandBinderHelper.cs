@@ -192,7 +192,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
                            // are logged with the connection and also yield null.
                            try
                            {
-                               using (var measurement = new DebugMeasurementSection("network_deserialization_ms"))
+                               using (var measurement = new DebugStopwatchSection("network_deserialization_ms"))
                                {
                                    return (INetworkCommand)creator(dataPacket, dataPacket.DataReader);
                                }

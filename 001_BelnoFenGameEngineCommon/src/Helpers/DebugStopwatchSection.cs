@@ -6,15 +6,15 @@ using System;
 using System.Diagnostics;
 using BelnoFen.GameEngine.Common.Logging;
 
-namespace BelnoFen.GameEngine.Common.Utils
+namespace BelnoFen.GameEngine.Common.Helpers
 {
-    public class DebugMeasurementSection : IDisposable
+    public class DebugStopwatchSection : IDisposable
     {
         public readonly string Key;
 
         private readonly Stopwatch timer;
 
-        public DebugMeasurementSection(string key)
+        public DebugStopwatchSection(string key)
         {
             this.Key = key;
             timer = new Stopwatch();

@@ -8,6 +8,7 @@ namespace BelnoFen.GameEngine.Common.Network
     using BelnoFen.GameEngine.Common.Compression;
     using BelnoFen.GameEngine.Common.Cryptography;
     using BelnoFen.GameEngine.Common.DataStructures;
+    using BelnoFen.GameEngine.Common.Helpers;
     using BelnoFen.GameEngine.Common.Logging;
     using BelnoFen.GameEngine.Common.Primitives;
     using BelnoFen.GameEngine.Common.Utils;
@@ -251,7 +252,7 @@ namespace BelnoFen.GameEngine.Common.Network
             ICryptoProvider cryptoProvider,
             ICompressionProvider compressionProvider)
         {
-            using (new DebugMeasurementSection("network_serialization_ms"))
+            using (new DebugStopwatchSection("network_serialization_ms"))
             {
                 var initialCapacity = cryptoProvider is EmptyCryptoProvider && compressionProvider == null
                                           ? (int)this.Size.SizeWithLengthHeader
@@ -319,7 +320,7 @@ namespace BelnoFen.GameEngine.Common.Network
 
             // encrypt
             byte[] encrypted;
-            using (new DebugMeasurementSection("network_encryption_ms"))
+            using (new DebugStopwatchSection("network_encryption_ms"))
             {
                 encrypted = cryptoProvider.Encrypt(dataToSend);
             }
@@ -347,7 +348,7 @@ namespace BelnoFen.GameEngine.Common.Network
             // compress
             if (compressionProvider != null)
             {
-                using (new DebugMeasurementSection("network_compression_ms"))
+                using (new DebugStopwatchSection("network_compression_ms"))
                 {
                     var compressed = compressionProvider.Compress(preparedForSendingData);
                     Global.Logger.Write(
