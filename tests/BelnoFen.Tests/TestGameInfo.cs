@@ -1,5 +1,9 @@
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.Primitives;
+using Xunit;
+
+// The library keeps process-wide state in Global (logger, file system, quit flag): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BelnoFen.Tests
 {
