@@ -258,6 +258,8 @@ namespace BelnoFen.GameEngine.Common.Logging
                     var isStop = WaitHandle.WaitAny(waitHandles) == 0;
                     if (isStop)
                     {
+                        // entries queued before Dispose are still written
+                        this.WriteQueuedEntries();
                         return;
                     }
 

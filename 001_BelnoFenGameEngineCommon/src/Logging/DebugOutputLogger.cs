@@ -1,6 +1,7 @@
 /*
- * Formats each entry by putting a timestamp and a severity label in front of the message, and adds
- * the source address on its own line when one is given.
+ * Formats each entry by putting a timestamp and a severity label in front of the message, adds
+ * the source address on its own line when one is given, and writes it to the trace listeners
+ * (the debugger's output window).
  */
 namespace BelnoFen.GameEngine.Common.Logging
 {
@@ -42,6 +43,8 @@ namespace BelnoFen.GameEngine.Common.Logging
                 message.AppendLine();
                 message.Append("-- from: ").Append(networkConnectionAddress);
             }
+
+            Trace.WriteLine(message.ToString());
         }
     }
 }

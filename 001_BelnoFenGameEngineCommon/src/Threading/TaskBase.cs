@@ -122,9 +122,9 @@ namespace BelnoFen.GameEngine.Common.Threading
                 Global.Logger.Write(
                     $"Task already executed. Task creation stacktrace:{Environment.NewLine}{this.DebugTaskCreationStackTrace}{Environment.NewLine}{Environment.NewLine}Task finish date:{this.DebugTaskFinishDateTime}{Environment.NewLine}Task finish stacktrace:{this.DebugTaskFinishStackTrace}{Environment.NewLine}{Environment.NewLine}Task current execution stacktrace:{Environment.NewLine}{Environment.StackTrace}",
                     LogSeverity.Error);
-                // A second call that arrives while the first run is still going blocks until that
-                // run finishes.
-                this.Wait();
+                // A second call that arrives while the first run is still going blocks on the end
+                // signal until that run finishes; Wait would call back here from the main thread.
+                this.endedEvent.WaitOne();
                 return;
             }
 
