@@ -91,8 +91,8 @@ namespace BelnoFen.GameEngine.Common.Extensions
 
         public static byte[] ReadAllBytes(this BinaryReader reader, int? knownLength = null)
         {
-            // Everything the reader yields is collected until Read returns 0, and the ToArray
-            // result is what outlives the using block that disposes the pooled stream.
+            // Everything the reader yields is collected until Read returns 0, and the copy of the
+            // written part is what outlives the using block that disposes the pooled stream.
             using (var m = Global.BufferManager.CreateMemoryStream(DefaultBufferSize))
             {
                 var stream = m.Stream;
@@ -104,14 +104,14 @@ namespace BelnoFen.GameEngine.Common.Extensions
                     stream.SetLength(knownLength.Value);
                 }
 
-                var buffer = m.Data;
+                var buffer = new byte[DefaultBufferSize];
                 int read;
                 while ((read = reader.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     stream.Write(buffer, 0, read);
                 }
 
-                return stream.ToArray();
+                return m.GetWrittenDataBytes().CloneDataWithExactSize();
             }
         }
 
@@ -128,14 +128,14 @@ namespace BelnoFen.GameEngine.Common.Extensions
                     stream.SetLength(knownLength.Value);
                 }
 
-                var buffer = m.Data;
+                var buffer = new byte[DefaultBufferSize];
                 int read;
                 while ((read = inputStream.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     stream.Write(buffer, 0, read);
                 }
 
-                return stream.ToArray();
+                return m.GetWrittenDataBytes().CloneDataWithExactSize();
             }
         }
 
@@ -155,7 +155,7 @@ namespace BelnoFen.GameEngine.Common.Extensions
                 stream.SetLength(knownLength.Value);
             }
 
-            var buffer = bufferMemoryStream.Data;
+            var buffer = new byte[DefaultBufferSize];
             int read;
             while ((read = inputStream.Read(buffer, 0, buffer.Length)) != 0)
             {

@@ -103,8 +103,8 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
             this.applicationName = applicationName;
             this.maxConnectionFailsCount = maxConnectionFailsCount;
 
-            // A UDP client is built up front so that ServerHost, ServerPort and the IsConnecting
-            // checks work before the first connect.
+            // A UDP client is built up front so that the IsConnecting checks work before the first
+            // connect.
             this.CreateNetworkClient(this.commandBinder, this.applicationName, false);
         }
 
@@ -130,9 +130,12 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
         /// </summary>
         public bool IsReady { get; private set; }
 
-        public string ServerHost => this.networkClient.ServerHost;
+        /// <summary>
+        /// Read by every client built for a new attempt, so a change applies from the next connect.
+        /// </summary>
+        public string ServerHost { get; set; } = Constants.MasterServerHost;
 
-        public ushort ServerPort => this.networkClient.ServerPort;
+        public ushort ServerPort { get; set; } = Constants.MasterServerPort;
 
         /// <summary>
         /// Raised on the connecting thread after a successful connect, with null event args.
@@ -178,8 +181,8 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
             this.logger.Write(
                 string.Format(
                     "Trying async connect to Master Server {0}:{1}",
-                    this.networkClient.ServerHost,
-                    this.networkClient.ServerPort),
+                    this.ServerHost,
+                    this.ServerPort),
                 LogSeverity.Debug);
             // The invariant culture keeps formatted log text the same on every machine, and as a
             // background thread it won't keep the process alive.
@@ -503,10 +506,10 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
                             throw new Exception("No priority commands here! ");
                         },
                     this.logger,
-                    "masterserver.example",
-                    4007,
+                    this.ServerHost,
+                    this.ServerPort,
                     maximumPacketsPerSecond,
-                    150 * 1024,
+                    Constants.MasterServerMaxDataPacketSize,
                     connectionTimeoutSeconds,
                     connectingTimeoutSeconds);
             }
@@ -519,10 +522,10 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
                             throw new Exception("No priority commands here! ");
                         },
                     this.logger,
-                    "masterserver.example",
-                    4007,
+                    this.ServerHost,
+                    this.ServerPort,
                     maximumPacketsPerSecond,
-                    150 * 1024,
+                    Constants.MasterServerMaxDataPacketSize,
                     connectionTimeoutSeconds,
                     connectingTimeoutSeconds,
                     applicationName);
@@ -684,17 +687,21 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
             // generate master<->client key
             AESCryptoProvider.GenerateCryptoKeys(out var key, out var iv);
 
-            // setup RSA encoding for server key request
-            command.DataPacket.NetworkConnection.CryptoProvider = new RSACryptoProvider(null, command.PublicKeyServer);
+            // The receive side parses under the same lock, so the server's answer to the key is
+            // read only once AES is on the connection.
+            var connection = command.DataPacket.NetworkConnection;
+            lock (connection)
+            {
+                // setup RSA encoding for server key request
+                connection.CryptoProvider = new RSACryptoProvider(null, command.PublicKeyServer);
 
-            // send client key to the server
-            this.Send(new CommandSetupEncryptionResult(key, iv));
+                // send client key to the server
+                this.Send(new CommandSetupEncryptionResult(key, iv));
 
-            // switch to AES encryption
-            command.DataPacket.NetworkConnection.CryptoProvider = new AESCryptoProvider(key, iv);
+                // switch to AES encryption
+                connection.CryptoProvider = new AESCryptoProvider(key, iv);
+            }
 
-            // The new AES key is sent while the RSA provider built from the server's public key is
-            // on the connection; the switch to AES comes only after that Send.
             this.logger.Write("MasterserverClient: Encryption switched to AES", LogSeverity.Debug);
         }
     }

@@ -232,11 +232,15 @@ namespace BelnoFen.GameEngine.Common.Network
             {
                 // The receive loop always leaves the packet at the start of the buffer; the
                 // segment is built from that buffer and the total length including the header.
-                dataPacket = DataPacket.Parse(
-                    dataPacketSize,
-                    new ByteArraySegment(dataPacketData, (int)dataPacketSize.SizeWithLengthHeader),
-                    connection.CryptoProvider,
-                    connection.CompressionProvider);
+                // Locked so a crypto switch in progress on this connection is never seen halfway.
+                lock (connection)
+                {
+                    dataPacket = DataPacket.Parse(
+                        dataPacketSize,
+                        new ByteArraySegment(dataPacketData, (int)dataPacketSize.SizeWithLengthHeader),
+                        connection.CryptoProvider,
+                        connection.CompressionProvider);
+                }
             }
             catch (Exception ex)
             {

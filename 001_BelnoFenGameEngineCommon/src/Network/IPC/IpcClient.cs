@@ -255,7 +255,7 @@ namespace BelnoFen.GameEngine.Common.Network.IPC
                     return;
                 }
             }
-            else if (readBytesCount < 0)
+            else if (readBytesCount <= 0)
             {
                 // disconnect
                 this.DisconnectInternal(true);

@@ -148,12 +148,12 @@ namespace BelnoFen.GameEngine.Common.Network.RUDP
             this.isConnectionAborted = false;
 
             var address = DnsHelper.ResolveAddress(this.serverHost);
-            // An unresolvable host returns without an exception and without creating a peer or
-            // thread, so the caller sees a connect that simply did not complete.
+            // An unresolvable host throws before any peer or thread is created, so the caller
+            // sees a failed connect.
             if (address == null)
             {
                 this.Logger.Write("Cannot resolve address: " + this.serverHost, LogSeverity.Important);
-                return;
+                throw new SocketException((int)SocketError.HostNotFound);
             }
 
             try

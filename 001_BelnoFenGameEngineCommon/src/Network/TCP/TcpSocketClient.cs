@@ -100,7 +100,7 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
                 if (ipAddress == null)
                 {
                     this.Logger.Write("Cannot resolve address: " + this.serverHost, LogSeverity.Important);
-                    return;
+                    throw new SocketException((int)SocketError.HostNotFound);
                 }
 
                 this.connectEventArgs.RemoteEndPoint = new IPEndPoint(ipAddress, this.serverPort);
@@ -272,7 +272,6 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
         private void ProcessConnect(object sender, SocketAsyncEventArgs e)
         {
             this.connectDone.Set();
-            this.connectDone.WaitOne();
         }
 
         /// <summary>
