@@ -90,6 +90,10 @@ namespace BelnoFen.GameEngine.Common.Localization
                 return value;
             }
 
+            // Backslashes are escaped as in a one-line value: the line breaks are set aside as \r,
+            // removed above, while the one-line branch runs.
+            value = EscapeValueForSaving(value.Replace('\n', '\r')).Replace('\r', '\n');
+
             // let's append quotes to start/end (escaping them first)
             for (var i = 0; i < value.Length; i++)
             {
@@ -471,7 +475,9 @@ namespace BelnoFen.GameEngine.Common.Localization
                             openQuoteAwaited = false;
                             break;
                         case '#':
+                            // The comment routine also consumes the line break that ends the list.
                             this.RunReadingCommentRoutine();
+                            isBreak = !openQuoteAwaited;
                             break;
                         // A trailing comma keeps the list open, so items may continue on the next
                         // lines: k: "a", followed by "b" on the next line, gives two items.

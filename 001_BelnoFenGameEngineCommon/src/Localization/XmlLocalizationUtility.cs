@@ -118,16 +118,16 @@ namespace BelnoFen.GameEngine.Common.Localization
             string expression,
             BaseLocalizationEntry localizationEntry)
         {
-            // Candidates are leaf elements whose text contains the variable anywhere. A text entry
-            // replaces the element's whole value, not just the variable. Only the first candidate
-            // is changed, because each branch returns.
-            var sl = root.Descendants().Where(d => !d.HasElements && d.Value.Contains(expression));
+            // Candidates are leaf elements whose text, trimmed as below, is the variable, so
+            // "$name" does not hit "$name_long". A text entry replaces the element's whole value,
+            // and every candidate is changed.
+            var sl = root.Descendants().Where(d => !d.HasElements && d.Value.Trim('\r', '\n', '\t') == expression).ToList();
             foreach (var element in sl)
             {
                 if (localizationEntry is LocalizationTextEntry)
                 {
                     element.Value = localizationEntry.Text;
-                    return true;
+                    continue;
                 }
 
                 var textEntry = localizationEntry as LocalizationTextCollectionEntry;
@@ -140,13 +140,13 @@ namespace BelnoFen.GameEngine.Common.Localization
                         textEntry.TextEntries.Select(
                             text => new XElement("localized", text)));
 
-                    return true;
+                    continue;
                 }
 
                 throw new Exception("Unknown LocalizationEntry type: " + localizationEntry.GetType());
             }
 
-            return false;
+            return sl.Count > 0;
         }
 
         private static void LocalizeXDocument(

@@ -667,7 +667,7 @@ namespace BelnoFen.GameEngine.Common.Mods
             using (var zipFile = ZipArchive.Open(fs))
             {
                 var entry = zipFile.Entries
-                                   .First(e => e.Key == ModHeaderXmlFileName);
+                                   .FirstOrDefault(e => e.Key == ModHeaderXmlFileName);
 
                 if (entry == null)
                 {

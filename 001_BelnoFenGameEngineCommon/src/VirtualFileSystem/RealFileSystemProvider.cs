@@ -157,6 +157,14 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
 
         public void ReInit()
         {
+            // Init adds every folder and its watcher anew, so the old ones go first.
+            foreach (var folderWatcher in this.folderWatchers.Values)
+            {
+                folderWatcher.Dispose();
+            }
+
+            this.folderWatchers.Clear();
+            this.folderFiles.Clear();
             this.Init();
         }
 
