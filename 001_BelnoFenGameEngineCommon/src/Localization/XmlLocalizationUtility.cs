@@ -2,7 +2,7 @@
  * Applies translations to the in-memory XML documents of an XmlFilesProvider. For each XML file it
  * gathers a dictionary from .<language>.txt files named after that file, base languages first and
  * the current language last, and passes it to LocalizeXDocument. Keys beginning with '$' are
- * variables, replaced in leaf elements whose text contains them; any other key is a dot-separated
+ * variables, replaced in all leaf elements whose text is them; any other key is a dot-separated
  * path turned into XPath under the root. After each file, leaf elements that still contain '$' are
  * reported, and at the end the provider's CurrentLanguage is set.
  */
