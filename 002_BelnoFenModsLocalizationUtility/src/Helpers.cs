@@ -30,7 +30,7 @@ internal static class DirectoryHelper
 internal static class VisualTreeHelperExtensions
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static T FindChildOfType<T>(DependencyObject parent)
+    public static T FindChildOfType<T>(this DependencyObject parent)
         where T : class
     {
         // Stops with null at the first node with no children or a null child; the starting node

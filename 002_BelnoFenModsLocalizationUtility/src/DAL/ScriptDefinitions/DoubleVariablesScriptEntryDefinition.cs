@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 
 using BelnoFen.ModsLocalizationUtility.DAL.LocalizableVariables;
+using BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts;
 
 namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
 {
@@ -15,6 +16,13 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
         public readonly int IndexFirstVar;
 
         public readonly int IndexSecondVar;
+
+        public DoubleVariablesScriptEntryDefinition(string token, int indexFirstVar, int indexSecondVar)
+            : base(token, ModsLocalizationDataScriptsLoader.ScriptEntryShortnameBinding[token])
+        {
+            this.IndexFirstVar = indexFirstVar;
+            this.IndexSecondVar = indexSecondVar;
+        }
 
         public override void Replace(
             StringBuilder scriptBody,

@@ -6,11 +6,18 @@ using System.Text;
 using BelnoFen.GameEngine.Common.Localization;
 using BelnoFen.GameEngine.Common.Localization.Entries;
 using BelnoFen.ModsLocalizationUtility.DAL.LocalizableVariables;
+using BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts;
 
 namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
 {
     public partial class GenericScriptEntryDefinition : BaseScriptEntryDefinitionWithLocalizableParameter
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public GenericScriptEntryDefinition(string token, byte localizableParamIndex)
+            : base(token, localizableParamIndex, ModsLocalizationDataScriptsLoader.ScriptEntryShortnameBinding[token])
+        {
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void Parse(
             int lineNumber,
