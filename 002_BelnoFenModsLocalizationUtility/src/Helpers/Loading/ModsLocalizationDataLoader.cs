@@ -18,14 +18,14 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading
         /// </summary>
         public static List<TableLocalizationEntry>[] Load(string folderPathCoreData, out string[] languages)
         {
-            languages = ModsLanguagesDefinitionsLoader.Load(folderPathCoreData);
+            var allLanguages = languages = ModsLanguagesDefinitionsLoader.Load(folderPathCoreData);
             return new[]
             {
-                ModsLocalizationDataXmlLoader.LoadXmlsData(folderPathCoreData, languages),
-                ModsLocalizationDataXmlLoader.LoadUIData(folderPathCoreData, languages),
-                ModsLocalizationDataScriptsLoader.LoadTopicsData(folderPathCoreData, languages),
-                ModsLocalizationDataScriptsLoader.LoadScriptsData(folderPathCoreData, languages)
-            }.Select(files => CreateEntries(folderPathCoreData, languages, files)).ToArray();
+                ModsLocalizationDataXmlLoader.LoadXmlsData(folderPathCoreData, allLanguages),
+                ModsLocalizationDataXmlLoader.LoadUIData(folderPathCoreData, allLanguages),
+                ModsLocalizationDataScriptsLoader.LoadTopicsData(folderPathCoreData, allLanguages),
+                ModsLocalizationDataScriptsLoader.LoadScriptsData(folderPathCoreData, allLanguages)
+            }.Select(files => CreateEntries(folderPathCoreData, allLanguages, files)).ToArray();
         }
 
         /// <summary>
