@@ -35,10 +35,21 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                 return;
             }
 
+            var fileName = saveFileDialog.FileName;
+            Export(localizationEntries, fileName);
+
+            // Opens Explorer with the written file selected.
+            Process.Start("explorer.exe", "/select, " + fileName);
+        }
+
+        /// <summary>
+        /// Writes the entries to a CSV file.
+        /// </summary>
+        internal static void Export(TableLocalizationEntry[] localizationEntries, string fileName)
+        {
             // Language column order follows first appearance across entries, so it can differ
             // between runs if the entry set changes.
             var languages = GetEntriesLanguages(localizationEntries);
-            var fileName = saveFileDialog.FileName;
             using (var fileStream = File.Open(fileName, FileMode.Create, FileAccess.Write))
             using (var writer = new CsvWriter(fileStream))
             {
@@ -69,20 +80,10 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                     writer.WriteRecord(record);
                 }
             }
-
-            // Opens Explorer with the written file selected.
-            Process.Start("explorer.exe", "/select, " + fileName);
         }
 
         public static void Import(TableLocalizationEntry[] localizationEntries)
         {
-            // Lookup by path then key; a duplicate key within one path makes ToDictionary throw.
-            var localizationEntriesDict = localizationEntries
-                .GroupBy(e => e.FileLocalPath)
-                .ToDictionary(g => g.Key, g => g.ToList().ToDictionary(v => v.Key));
-
-            var languages = GetEntriesLanguages(localizationEntries);
-
             var openFileDialog = new OpenFileDialog { };
             openFileDialog.FileName = DefaultFileName;
             openFileDialog.AddExtension = true;
@@ -94,10 +95,38 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                 return;
             }
 
+            Import(
+                localizationEntries,
+                openFileDialog.FileName,
+                csvLanguages => LanguagesSelectionDialog.Show(
+                    "Import CSV",
+                    "Select language(s) to import:",
+                    csvLanguages,
+                    new string[0]),
+                (text, caption) => MessageBox.Show(text, caption));
+        }
+
+        /// <summary>
+        /// Applies the translations of a CSV file to the entries; selectLanguages chooses among the
+        /// file's languages (null cancels) and showMessage shows a text with its caption.
+        /// </summary>
+        internal static void Import(
+            TableLocalizationEntry[] localizationEntries,
+            string fileName,
+            Func<string[], string[]> selectLanguages,
+            Action<string, string> showMessage)
+        {
+            // Lookup by path then key; a duplicate key within one path makes ToDictionary throw.
+            var localizationEntriesDict = localizationEntries
+                .GroupBy(e => e.FileLocalPath)
+                .ToDictionary(g => g.Key, g => g.ToList().ToDictionary(v => v.Key));
+
+            var languages = GetEntriesLanguages(localizationEntries);
+
             var unknownEntries = new List<UnknownEntry>();
             var countUpdatedValues = 0;
             var modifications = new List<Modification>();
-            using (var fileStream = File.Open(openFileDialog.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var csvReader = new CsvReader(fileStream))
             {
                 // Whitespace is kept so values compare exactly with the stored translations.
@@ -111,18 +140,14 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                     // before anything changes.
                     if (!languages.Contains(csvLanguage))
                     {
-                        MessageBox.Show(
+                        showMessage(
                             $"Current localization entries doesn't have language: \"{csvLanguage}\"",
                             "Import error");
                         return;
                     }
                 }
 
-                csvLanguages = LanguagesSelectionDialog.Show(
-                    "Import CSV",
-                    "Select language(s) to import:",
-                    csvLanguages,
-                    new string[0]);
+                csvLanguages = selectLanguages(csvLanguages);
                 // Null means the dialog was cancelled, as opposed to an empty selection.
                 if (csvLanguages == null)
                 {
@@ -132,7 +157,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                 if (csvLanguages.Length == 0)
                 {
                     // warn no languages selected
-                    MessageBox.Show(
+                    showMessage(
                         "No languages selected",
                         "Import cancelled");
                     return;
@@ -195,7 +220,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                 }
             }
 
-            MessageBox.Show(sb.ToString(), "Import results");
+            showMessage(sb.ToString(), "Import results");
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
             Process.Start(modSaveRootPath);
         }
 
-        private static void ExportMod(string modSaveRootPath, string coreDataPath, string selectedLanguage)
+        internal static void ExportMod(string modSaveRootPath, string coreDataPath, string selectedLanguage)
         {
             // Output goes under a subfolder per language, e.g. mod_language.fr.
             modSaveRootPath = Path.Combine(modSaveRootPath, "mod_language." + selectedLanguage);

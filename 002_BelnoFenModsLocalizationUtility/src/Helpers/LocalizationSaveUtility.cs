@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using BelnoFen.GameEngine.Common.Extensions;
 using BelnoFen.GameEngine.Common.Helpers;
 using BelnoFen.GameEngine.Common.Localization;
 using BelnoFen.ModsLocalizationUtility.DAL;
@@ -32,7 +33,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
             foreach (var modifiedFilesGroup in modifiedFilesGroups)
             {
                 var localizationData = modifiedFilesGroup.Key;
-                if (localizationData.FileType == FileType.VirtualUI)
+                if (localizationData.FileType == FileType.XML)
                 {
                     // xml localization
 
@@ -61,6 +62,92 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
             }
         }
 
+        /// <summary>
+        /// The files to save with the entries to write for each, as DoSave hands them to Save.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Dictionary<FileLocalizationData, List<TableLocalizationEntry>> GetModifiedFilesGroups(TableLocalizationEntry[] allLocalizationEntries)
+        {
+            // Only files with at least one modified entry are saved; each maps to every entry
+            // loaded from it, modified or not, so the whole file can be rewritten.
+            var dirtyFiles = allLocalizationEntries
+                                 .GroupBy(e => e.FileLocalizationData)
+                                 .Where(g => g.Any(e => e.IsModified))
+                                 .ToDictionary(
+                                     p => p.Key,
+                                     p => p.ToList());
+
+            // first, let's analyze dependencies
+            if (dirtyFiles.Any(p => p.Key.IsConnectedToAnotherSourceFile)
+                || dirtyFiles.Any(p => p.Key.HasDependencies))
+            {
+                // The list is copied with ToList because the loop may add new keys to
+                // dirtyFiles, and a dictionary cannot be changed while it is being enumerated.
+                foreach (var pair in dirtyFiles
+                    .Where(p => p.Key.IsConnectedToAnotherSourceFile)
+                    .ToList())
+                {
+                    // A connected file is saved through its source file: the source file's
+                    // entries are collected first, then the connected file's own entries are
+                    // appended to them.
+                    var entries = allLocalizationEntries
+                                      .Where(e => e.FileLocalizationData == pair.Key.ConnectedSourceFile)
+                                      .ToList();
+
+                    // If no loaded entry belongs to the connected source file, there is
+                    // nothing to merge into, and the connected file is saved on its own.
+                    if (entries.Count == 0)
+                    {
+                        continue;
+                    }
+
+                    entries.AddRange(pair.Value);
+                    // The key comes from the first entry, which is always one of the source
+                    // file's entries because they were added before pair.Value.
+                    var fileData = entries.First().FileLocalizationData;
+
+                    // If the source file is already dirty, the entries are merged with
+                    // AddIfNotContains so that none is written twice. Otherwise the source
+                    // file becomes a new dirty key.
+                    if (dirtyFiles.TryGetValue(fileData, out var list))
+                    {
+                        foreach (var entry in entries)
+                        {
+                            list.AddIfNotContains(entry);
+                        }
+                    }
+                    else
+                    {
+                        dirtyFiles.Add(fileData, entries);
+                    }
+                }
+
+                // This pass runs after the connected-file pass, so source files added there
+                // also pull in their dependent files. A second ToList snapshot is taken for
+                // the same reason as above.
+                foreach (var pair in dirtyFiles
+                    .Where(p => p.Key.HasDependencies)
+                    .ToList())
+                {
+                    // Every entry of each dependent file is appended to the dirty file's list,
+                    // even unmodified ones, so that the dependents are written together with
+                    // it.
+                    foreach (var file in pair.Key.DependentSourceFiles)
+                    {
+                        foreach (var entry in allLocalizationEntries)
+                        {
+                            if (entry.FileLocalizationData == file)
+                            {
+                                pair.Value.AddIfNotContains(entry);
+                            }
+                        }
+                    }
+                }
+            }
+
+            return dirtyFiles;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void PreProcessJavascriptFile(FileLocalizationData localizationData, List<TableLocalizationEntry> entries)
         {
@@ -68,12 +155,13 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                                          .GroupBy(e => e.ShortName))
             {
                 var shortName = group.Key;
-                // New keys continue after the highest existing number for this short name; with no
-                // parsable existing number, numbering starts at 1, so keys look like $name0001,
-                // $name0002.
-                var idNum = group.Where(e => !e.IsNeedExtraction)
-                                 .Max(c => BaseScriptEntryDefinition.ParseIdNumberFromString(c.Key))
-                                 ?? 0;
+                // New keys continue after the highest number that a key of the file (its .txt
+                // included) has for this short name; with no parsable existing number, numbering
+                // starts at 1, so keys look like $name0001, $name0002.
+                var idNum = localizationData.Variables.Keys
+                                            .Where(k => k.StartsWith("$" + shortName))
+                                            .Max(k => BaseScriptEntryDefinition.ParseIdNumberFromString(k))
+                            ?? 0;
                 idNum++;
 
                 foreach (var variable in group.Where(v => v.IsNeedExtraction))

@@ -291,84 +291,9 @@ namespace BelnoFen.ModsLocalizationUtility.ViewModels
 
         public bool DoSave()
         {
-            // Only files with at least one modified entry are saved; each maps to every entry
-            // loaded from it, modified or not, so the whole file can be rewritten.
-            var dirtyFiles = this.AllLocalizationEntries
-                                 .GroupBy(e => e.FileLocalizationData)
-                                 .Where(g => g.Any(e => e.IsModified))
-                                 .ToDictionary(
-                                     p => p.Key,
-                                     p => p.ToList());
-
             try
             {
-                // first, let's analyze dependencies
-                if (dirtyFiles.Any(p => p.Key.IsConnectedToAnotherSourceFile)
-                    || dirtyFiles.Any(p => p.Key.HasDependencies))
-                {
-                    // The list is copied with ToList because the loop may add new keys to
-                    // dirtyFiles, and a dictionary cannot be changed while it is being enumerated.
-                    foreach (var pair in dirtyFiles
-                        .Where(p => p.Key.IsConnectedToAnotherSourceFile)
-                        .ToList())
-                    {
-                        // A connected file is saved through its source file: the source file's
-                        // entries are collected first, then the connected file's own entries are
-                        // appended to them.
-                        var entries = this.AllLocalizationEntries
-                                          .Where(e => e.FileLocalizationData == pair.Key.ConnectedSourceFile)
-                                          .ToList();
-
-                        // If no loaded entry belongs to the connected source file, there is
-                        // nothing to merge into, and the connected file is saved on its own.
-                        if (entries.Count == 0)
-                        {
-                            continue;
-                        }
-
-                        entries.AddRange(pair.Value);
-                        // The key comes from the first entry, which is always one of the source
-                        // file's entries because they were added before pair.Value.
-                        var fileData = entries.First().FileLocalizationData;
-
-                        // If the source file is already dirty, the entries are merged with
-                        // AddIfNotContains so that none is written twice. Otherwise the source
-                        // file becomes a new dirty key.
-                        if (dirtyFiles.TryGetValue(fileData, out var list))
-                        {
-                            foreach (var entry in entries)
-                            {
-                                list.AddIfNotContains(entry);
-                            }
-                        }
-                        else
-                        {
-                            dirtyFiles.Add(fileData, entries);
-                        }
-                    }
-
-                    // This pass runs after the connected-file pass, so source files added there
-                    // also pull in their dependent files. A second ToList snapshot is taken for
-                    // the same reason as above.
-                    foreach (var pair in dirtyFiles
-                        .Where(p => p.Key.HasDependencies)
-                        .ToList())
-                    {
-                        // Every entry of each dependent file is appended to the dirty file's list,
-                        // even unmodified ones, so that the dependents are written together with
-                        // it.
-                        foreach (var file in pair.Key.DependentSourceFiles)
-                        {
-                            foreach (var entry in this.AllLocalizationEntries)
-                            {
-                                if (entry.FileLocalizationData == file)
-                                {
-                                    pair.Value.AddIfNotContains(entry);
-                                }
-                            }
-                        }
-                    }
-                }
+                var dirtyFiles = LocalizationSaveUtility.GetModifiedFilesGroups(this.AllLocalizationEntries);
 
                 // On success the data is reloaded, and this view model is probably replaced by one
                 // the reload delegate builds, so nothing should touch this instance after the

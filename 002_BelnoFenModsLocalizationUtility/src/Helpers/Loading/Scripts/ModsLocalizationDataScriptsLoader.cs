@@ -106,9 +106,10 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts
                 // lookup throws.
                 var dataFromFile = dataFromScriptsDictionary[Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path))];
 
+                // The XML's variables replace the placeholders made for its keys in the shared .txt.
                 foreach (var variable in dataFromXml.Variables)
                 {
-                    dataFromFile.Variables.Add(variable.Key, variable.Value);
+                    dataFromFile.Variables[variable.Key] = variable.Value;
                 }
 
                 foreach (LocalizationFile localizationFile in dataFromXml.LocalizationFilesDictionary.Values)

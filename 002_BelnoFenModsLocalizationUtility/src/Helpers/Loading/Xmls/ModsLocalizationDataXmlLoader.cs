@@ -236,8 +236,8 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Xmls
             var id = xElement.Parent.Element("id");
             if (id != null)
             {
-                // E.g. id "Big Gun" and element "title" give "Big_Gun_title", then "$big_un_title"
-                // after filtering, as uppercase letters are dropped.
+                // E.g. id "Big Gun" and element "title" give "Big_Gun_title", then "$big_gun_title"
+                // after filtering, as uppercase letters are lower-cased.
                 variableName = id.Value.Replace(" ", "_") + "_" + xElement.Name.LocalName;
             }
             else
@@ -261,12 +261,12 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Xmls
         }
 
         /// <summary>
-        /// Keeps only digits, underscore and lowercase ASCII letters after turning "&amp;" into
-        /// "and"; e.g. "a &amp; b" becomes "a and b" then "aandb".
+        /// Keeps only digits, underscore and ASCII letters, lower-cased, after turning "&amp;" into
+        /// "and"; e.g. "A &amp; b" becomes "A and b" then "aandb".
         /// </summary>
         private static string RemoveWrongChars(string str)
         {
-            str = str.Replace("&", "and");
+            str = str.Replace("&", "and").ToLowerInvariant();
             var chars = new char[str.Length];
             var ch = 0;
             foreach (var c in str)
