@@ -1,0 +1,108 @@
+using System.Linq;
+using BelnoFen.ModsLocalizationUtility.Helpers;
+using Xunit;
+
+namespace BelnoFen.Tests.Tool
+{
+    public class LoadAndSaveTests
+    {
+        [Fact]
+        public void Load_CoreFolder_GivesTheRowsOfTheFourTabs()
+        {
+            using (var core = new CoreFolder())
+            {
+                var tabs = core.Load();
+
+                // Extracted XML keys keep the id's letters lower-cased; ui_gone has no English text.
+                CoreFolder.AssertRows(
+                    tabs[0],
+                    "items/items.xml|$big_gun_title|Big Gun|",
+                    "items/items.xml|$pig_gun_title|Pig Gun|",
+                    "items/items.xml|$pig_desc|Pink \\\"pig\\\"|Rosa Schwein",
+                    "items/ship.xml|title|Ship|");
+                CoreFolder.AssertRows(tabs[1], "languages/ui.xml|ui_ok|OK|Gut", "languages/ui.xml|ui_quit|Quit|");
+                CoreFolder.AssertRows(
+                    tabs[2],
+                    "topics/t.js|$p0001|Existing|",
+                    "topics/t.js|$p0002|Orphan|",
+                    "topics/t.js|topic.AddPhrase(): 2|Hi there|",
+                    "topics/t.xml|$t_title|Topic title|Thema");
+                CoreFolder.AssertRows(
+                    tabs[3],
+                    "scripts/s.js|game.SendNotification(): 2/1|Alert|",
+                    "scripts/s.js|game.SendNotification(): 2/2|Enemy near|",
+                    "scripts/s.js|topic.AddPhrase(): 3|Go|");
+            }
+        }
+
+        [Fact]
+        public void Save_EditedRows_ReadBackWithTheirNewKeys()
+        {
+            using (var core = new CoreFolder())
+            {
+                var tabs = core.Load();
+                CoreFolder.Row(tabs[0], "$pig_desc").Translations["de"] = "Rosa Ferkel";
+                CoreFolder.Row(tabs[0], "title").Translations["en_us"] = "Big ship";
+                CoreFolder.Row(tabs[1], "ui_quit").Translations["de"] = "Beenden";
+                CoreFolder.Row(tabs[2], "topic.AddPhrase(): 2").Translations["de"] = "Hallo";
+                CoreFolder.Row(tabs[3], "topic.AddPhrase(): 3").Translations["en_us"] = "Go now";
+
+                LocalizationSaveUtility.Save(LocalizationSaveUtility.GetModifiedFilesGroups(CoreFolder.All(tabs)));
+
+                tabs = core.Load();
+                CoreFolder.AssertRows(
+                    tabs[0],
+                    "items/items.xml|$big_gun_title|Big Gun|",
+                    "items/items.xml|$pig_gun_title|Pig Gun|",
+                    "items/items.xml|$pig_desc|Pink \\\"pig\\\"|Rosa Ferkel",
+                    "items/ship.xml|title|Big ship|");
+                CoreFolder.AssertRows(tabs[1], "languages/ui.xml|ui_ok|OK|Gut", "languages/ui.xml|ui_quit|Quit|Beenden");
+                // The new topic key passes $p0002, which only the .txt holds; the XML's key stays.
+                CoreFolder.AssertRows(
+                    tabs[2],
+                    "topics/t.js|$p0001|Existing|",
+                    "topics/t.js|$p0002|Orphan|",
+                    "topics/t.js|$p0003|Hi there|Hallo",
+                    "topics/t.xml|$t_title|Topic title|Thema");
+                CoreFolder.AssertRows(
+                    tabs[3],
+                    "scripts/s.js|$n0001|Alert|",
+                    "scripts/s.js|$n0002|Enemy near|",
+                    "scripts/s.js|$p0001|Go now|");
+                Assert.Contains("game.SendNotification(player, $n0001, $n0002); // Alert: Enemy near", core.Read("scripts/s.js"));
+                Assert.Contains("topic.AddPhrase($p0001); // Go now", core.Read("scripts/s.js"));
+                Assert.Contains("<item><id>Big Gun</id><title>$big_gun_title</title></item>", core.Read("items/items.xml"));
+                Assert.Contains("<ship><title>Big ship</title></ship>", core.Read("items/ship.xml"));
+            }
+        }
+
+        [Fact]
+        public void ForceSave_EveryRow_KeepsEveryText()
+        {
+            using (var core = new CoreFolder())
+            {
+                var tabs = core.Load();
+                var texts = Texts(CoreFolder.All(tabs));
+                foreach (var row in CoreFolder.All(tabs))
+                {
+                    row.IsModified = true;
+                }
+
+                LocalizationSaveUtility.Save(LocalizationSaveUtility.GetModifiedFilesGroups(CoreFolder.All(tabs)));
+
+                Assert.Equal(texts, Texts(CoreFolder.All(core.Load())));
+                Assert.Contains("topic.AddPhrase($p0001); // Existing\r\n", core.Read("topics/t.js"));
+            }
+        }
+
+        /// <summary>
+        /// Each row's path and translations, without its key, which a save may give anew.
+        /// </summary>
+        private static string[] Texts(ModsLocalizationUtility.DAL.TableLocalizationEntry[] rows)
+        {
+            return rows.Select(r => r.FileLocalPath + "|" + string.Join("|", r.Translations.OrderBy(t => t.Key).Select(t => t.Value)))
+                       .OrderBy(t => t, System.StringComparer.Ordinal)
+                       .ToArray();
+        }
+    }
+}
