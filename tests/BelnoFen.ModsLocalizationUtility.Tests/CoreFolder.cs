@@ -7,7 +7,10 @@ using BelnoFen.ModsLocalizationUtility.DAL;
 using BelnoFen.ModsLocalizationUtility.Helpers.Loading;
 using Xunit;
 
-namespace BelnoFen.Tests.Tool
+// The tool keeps process-wide state (settings path, hidden languages): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelnoFen.ModsLocalizationUtility.Tests
 {
     /// <summary>
     /// A small Core folder made for one test: languages en_us and de, data XMLs, UI strings, a

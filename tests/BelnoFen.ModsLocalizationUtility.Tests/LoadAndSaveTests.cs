@@ -1,8 +1,9 @@
 using System.Linq;
+using BelnoFen.ModsLocalizationUtility.DAL;
 using BelnoFen.ModsLocalizationUtility.Helpers;
 using Xunit;
 
-namespace BelnoFen.Tests.Tool
+namespace BelnoFen.ModsLocalizationUtility.Tests
 {
     public class LoadAndSaveTests
     {
@@ -98,7 +99,7 @@ namespace BelnoFen.Tests.Tool
         /// <summary>
         /// Each row's path and translations, without its key, which a save may give anew.
         /// </summary>
-        private static string[] Texts(ModsLocalizationUtility.DAL.TableLocalizationEntry[] rows)
+        private static string[] Texts(TableLocalizationEntry[] rows)
         {
             return rows.Select(r => r.FileLocalPath + "|" + string.Join("|", r.Translations.OrderBy(t => t.Key).Select(t => t.Value)))
                        .OrderBy(t => t, System.StringComparer.Ordinal)

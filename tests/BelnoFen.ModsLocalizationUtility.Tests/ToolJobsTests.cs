@@ -10,7 +10,7 @@ using BelnoFen.ModsLocalizationUtility.Helpers;
 using BelnoFen.ModsLocalizationUtility.ViewModels;
 using Xunit;
 
-namespace BelnoFen.Tests.Tool
+namespace BelnoFen.ModsLocalizationUtility.Tests
 {
     public class ToolJobsTests
     {
