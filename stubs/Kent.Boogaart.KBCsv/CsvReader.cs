@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Kent.Boogaart.KBCsv
@@ -34,9 +35,19 @@ namespace Kent.Boogaart.KBCsv
             this.reader.Dispose();
         }
 
+        /// <summary>
+        /// Reads the next row; a row with fewer values than the header is malformed and refused.
+        /// </summary>
         public DataRecord ReadDataRecord()
         {
-            return new DataRecord(this.header, this.ReadRecord());
+            var values = this.ReadRecord();
+            var columns = this.header?.Count() ?? 0;
+            if (values.Length < columns)
+            {
+                throw new InvalidDataException($"A record holds {values.Length} values where the header has {columns} columns.");
+            }
+
+            return new DataRecord(this.header, values);
         }
 
         public HeaderRecord ReadHeaderRecord()

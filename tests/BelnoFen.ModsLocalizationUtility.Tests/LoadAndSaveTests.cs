@@ -1,4 +1,9 @@
+using System;
+using System.Collections;
+using System.IO;
 using System.Linq;
+using System.Resources;
+using System.Xml.Linq;
 using BelnoFen.ModsLocalizationUtility.DAL;
 using BelnoFen.ModsLocalizationUtility.Helpers;
 using Xunit;
@@ -7,6 +12,21 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
 {
     public class LoadAndSaveTests
     {
+        [Fact]
+        public void Start_StartupUri_NamesAWindowTheExeHolds()
+        {
+            var startupUri = XDocument.Load("App.xaml").Root.Attribute("StartupUri").Value;
+            // App has no BAML of its own, so WPF resolves its StartupUri against the assembly's root.
+            var path = new Uri(new Uri("http://application/"), startupUri).AbsolutePath.TrimStart('/');
+            var exe = typeof(LocalizationSaveUtility).Assembly;
+            using (var resources = new ResourceReader(exe.GetManifestResourceStream(exe.GetName().Name + ".g.resources")))
+            {
+                Assert.Contains(
+                    Path.ChangeExtension(path, ".baml").ToLowerInvariant(),
+                    resources.Cast<DictionaryEntry>().Select(e => (string)e.Key));
+            }
+        }
+
         [Fact]
         public void Load_CoreFolder_GivesTheRowsOfTheFourTabs()
         {

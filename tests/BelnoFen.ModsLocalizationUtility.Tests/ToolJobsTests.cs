@@ -35,7 +35,7 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         }
 
         [Fact]
-        public void CsvImport_UnknownLanguageColumn_IsRefused()
+        public void CsvImport_UnknownLanguageColumnOrShortRow_IsRefused()
         {
             using (var core = new CoreFolder())
             {
@@ -48,6 +48,12 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
 
                 Assert.Equal(new[] { "Import error" }, captions);
                 Assert.False(CoreFolder.Row(rows, "ui_ok").IsModified);
+
+                // A row that lacks the de cell fails the import instead of erasing "Gut".
+                File.WriteAllText(csv, "path,key,en_us,de\nlanguages/ui.xml,ui_ok,OK\n");
+                Assert.Throws<InvalidDataException>(
+                    () => LocalizationImportExportUtility.Import(rows, csv, languages => languages, (text, caption) => captions.Add(caption)));
+                Assert.Equal("Gut", CoreFolder.Row(rows, "ui_ok").Translations["de"]);
             }
         }
 
