@@ -15,6 +15,13 @@ namespace BelnoFen.GameEngine.Common.Extensions
     {
         private const int DefaultBufferSize = 65_536;
 
+        /// <summary>
+        /// The pooled stream cannot grow, so without a known length ReadAllBytes sizes it like
+        /// DataPacket.ToBytes does an encrypted or compressed packet, which holds any packet up to
+        /// the packet limits.
+        /// </summary>
+        private const int UnknownLengthBufferSize = 256 * 1024;
+
         /// <param name="knownLength">
         /// If the stream length is known - the buffer will be preallocated at first which will allow to reduce
         /// the number of reallocation and copying operations
@@ -93,14 +100,14 @@ namespace BelnoFen.GameEngine.Common.Extensions
         {
             // Everything the reader yields is collected until Read returns 0, and the copy of the
             // written part is what outlives the using block that disposes the pooled stream.
-            using (var m = Global.BufferManager.CreateMemoryStream(DefaultBufferSize))
+            using (var m = Global.BufferManager.CreateMemoryStream(knownLength ?? UnknownLengthBufferSize))
             {
                 var stream = m.Stream;
 
                 if (knownLength.HasValue)
                 {
-                    // A known length is applied to the stream before reading; unlike the Stream
-                    // overload, the pooled buffer size stays at the default here.
+                    // A known length is applied to the stream before reading, as in the Stream
+                    // overload.
                     stream.SetLength(knownLength.Value);
                 }
 
@@ -117,9 +124,9 @@ namespace BelnoFen.GameEngine.Common.Extensions
 
         public static byte[] ReadAllBytes(this Stream inputStream, int? knownLength = null)
         {
-            // A known length also sizes the pooled buffer; otherwise 65,536 bytes are requested.
+            // A known length also sizes the pooled buffer; otherwise 256 KB are requested.
             using (var m = Global.BufferManager.CreateMemoryStream(
-                knownLength ?? DefaultBufferSize))
+                knownLength ?? UnknownLengthBufferSize))
             {
                 var stream = m.Stream;
 
