@@ -92,6 +92,38 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
+        public void TcpClientDisconnectDuringAConnectAttemptEndsItQuietly()
+        {
+            // a backlog of one, taken by the first connect, leaves the next connect unanswered
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(0);
+            try
+            {
+                var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+                using (var first = new TcpClient())
+                {
+                    first.Connect(IPAddress.Loopback, port);
+                    var client = CreateTcpClient(port);
+                    Exception error = null;
+                    var connecting = new Thread(() => error = Record.Exception(client.Connect));
+                    connecting.Start();
+                    Assert.True(SpinWait.SpinUntil(() => client.IsConnecting, Timeout));
+                    // lets the attempt reach its wait for the connect
+                    Thread.Sleep(300);
+
+                    Assert.Null(Record.Exception(client.Disconnect));
+                    Assert.True(connecting.Join(Timeout));
+                    Assert.Equal(SocketError.ConnectionAborted, Assert.IsType<SocketException>(error).SocketErrorCode);
+                    Assert.False(client.IsConnected);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void ReliableUdpClientExchangesCommandsWithALidgrenServer()
         {
             var port = SocketPortUtility.FindFreePortUDP();

@@ -177,11 +177,12 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
             }
 
             // Each wait lasts up to connectionTimeout for an in-flight receive or send to finish;
-            // both events are then set so later senders are not left blocked.
-            this.receiveDone.WaitOne(this.connectionTimeout);
-            this.sendDone.WaitOne(this.connectionTimeout);
-            this.receiveDone.Set();
-            this.sendDone.Set();
+            // both events are then set so later senders are not left blocked. The events exist
+            // only once a connect has succeeded, so a first connect attempt has none to wait on.
+            this.receiveDone?.WaitOne(this.connectionTimeout);
+            this.sendDone?.WaitOne(this.connectionTimeout);
+            this.receiveDone?.Set();
+            this.sendDone?.Set();
 
             var tmpConnection = this.Connection;
             if (tmpConnection == null)
