@@ -166,6 +166,31 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
+        public void ReliableUdpClientConnectsEveryTimeToALiveServer()
+        {
+            var port = SocketPortUtility.FindFreePortUDP();
+            var server = new NetServer(new NetPeerConfiguration("BelnoFen.Tests") { LocalAddress = IPAddress.Loopback, Port = port });
+            server.Start();
+            try
+            {
+                // a new client for each attempt, as the master client makes; the server's Connected
+                // status may come before the processing cycle first waits for a message
+                for (var i = 0; i < 60; i++)
+                {
+                    var client = new LidgrenSocketClient<LidgrenSocketConnection>(
+                        Global.NetworkCommandBinder, c => null, Global.Logger, "127.0.0.1", port,
+                        Constants.NetworkBufferSize, Constants.MasterServerMaxDataPacketSize, Timeout, Timeout, "BelnoFen.Tests");
+                    client.Connect();
+                    client.Disconnect();
+                }
+            }
+            finally
+            {
+                server.Shutdown("done");
+            }
+        }
+
+        [Fact]
         public void MasterSessionGetsReadyThenServesListsAndStatsAndRefusesLogin()
         {
             using (var server = new StandInMasterServer(Global.Logger))

@@ -184,8 +184,11 @@ namespace BelnoFen.GameEngine.Common.Network.RUDP
                     $"Socket-client trying to connect to: {address}:{this.serverPort} (UDP){Environment.NewLine}Connecting timeout: {this.ConnectingTimeout.TotalSeconds:0.###}s | Connection timeout: {this.connectionTimeout.TotalSeconds:0.###}s",
                     LogSeverity.Information);
 
-                // setup network client
+                // setup network client; Lidgren makes its message event on first read and signals it
+                // only once made, so it is made here, before a status can arrive, for the
+                // processing cycle to wait on
                 this.networkClient = new NetPeer(config);
+                this.networkClient.MessageReceivedEvent.Reset();
 
                 // Must be reset before Start and Connect; otherwise the signal left by the
                 // previous ConnectInternal's finally would end the wait below at once.
