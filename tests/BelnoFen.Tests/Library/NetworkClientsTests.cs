@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,6 +15,7 @@ using BelnoFen.GameEngine.Common.DataStructures;
 using BelnoFen.GameEngine.Common.Helpers;
 using BelnoFen.GameEngine.Common.MasterserverClient;
 using BelnoFen.GameEngine.Common.Network;
+using BelnoFen.GameEngine.Common.Network.IPC;
 using BelnoFen.GameEngine.Common.Network.RUDP;
 using BelnoFen.GameEngine.Common.Network.TCP;
 using Lidgren.Network;
@@ -187,6 +189,49 @@ namespace BelnoFen.Tests.Library
             finally
             {
                 server.Shutdown("done");
+            }
+        }
+
+        [Fact]
+        public void IpcClientSendsAndReceivesCommandsAndRetriesTheSamePipe()
+        {
+            var port = SocketPortUtility.FindFreePortTCP();
+            // the constructor refuses any system but Windows, though Mono has named pipes here too
+            var operatingSystem = typeof(OSHelper).GetField(nameof(OSHelper.OperatingSystem));
+            var realOperatingSystem = operatingSystem.GetValue(null);
+            operatingSystem.SetValue(null, GameEngine.Common.Enums.OperatingSystem.Windows);
+            IpcClient<LidgrenSocketConnection> client;
+            try
+            {
+                client = new IpcClient<LidgrenSocketConnection>(
+                    Global.NetworkCommandBinder, c => null, Global.Logger, "127.0.0.1", port,
+                    Constants.NetworkBufferSize, Constants.MasterServerMaxDataPacketSize, Timeout, TimeSpan.FromSeconds(0.5), "bfnet", port);
+            }
+            finally
+            {
+                operatingSystem.SetValue(null, realOperatingSystem);
+            }
+
+            // no server answers the first attempt; the retry goes to the same pipe
+            Assert.Throws<TimeoutException>(client.Connect);
+            using (var server = new NamedPipeServerStream("bfnet" + port, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                var accepted = server.BeginWaitForConnection(null, null);
+                client.Connect();
+                server.EndWaitForConnection(accepted);
+                Assert.True(client.WasConnected);
+
+                client.Send(new DataPacket(new CommandNetworkTest(new byte[] { 1, 2, 3 })));
+                var buffer = new byte[1024];
+                var count = server.Read(buffer, 0, buffer.Length);
+                var sent = (CommandNetworkTest)Global.NetworkCommandBinder(
+                    DataPacket.Parse(DataPacketSize.Read(buffer), new ByteArraySegment(buffer, count), EmptyCryptoProvider.Instance, null));
+                Assert.Equal(new byte[] { 1, 2, 3 }, sent.Data);
+
+                var bytes = ToBytes(new CommandNetworkTest(new byte[] { 4 }));
+                server.Write(bytes, 0, bytes.Length);
+                Assert.Equal(new byte[] { 4 }, ((CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single()).Data);
+                client.Disconnect();
             }
         }
 

@@ -33,8 +33,8 @@ namespace BelnoFen.GameEngine.Common.Network.IPC
         private string currentPipeName;
 
         /// <summary>
-        /// Starts true and is set again by a proper disconnect; while it is set, each connect moves
-        /// on to the next pipe name.
+        /// Starts true and is set again by a proper disconnect; the connect that finds it set moves
+        /// on to the next pipe name and clears it, so a retry keeps that name.
         /// </summary>
         private bool isNeedToCreateNewPipeName = true;
 
@@ -198,6 +198,7 @@ namespace BelnoFen.GameEngine.Common.Network.IPC
             this.ServerPort = (ushort)(this.initialPipePort + this.pipeConnectingsCount);
             this.currentPipeName = this.initialPipeName + this.ServerPort;
             this.pipeConnectingsCount++;
+            this.isNeedToCreateNewPipeName = false;
         }
 
         private void DestroyPipeClient()
