@@ -273,7 +273,16 @@ namespace MasterServer
                         break;
 
                     case CommandMasterSteamLogin _:
+                    case CommandMasterSteamRegisterNewUser _:
                         this.Send(new CommandMasterLoginResult(MasterLoginErrorCode.SteamUserNotAssigned));
+                        break;
+
+                    case CommandMasterSteamRegisterExistingUser _:
+                        this.Send(new CommandMasterLoginResult(MasterLoginErrorCode.LoginOrPasswordIncorrect));
+                        break;
+
+                    case CommandMasterSelectUsername _:
+                        this.Send(new CommandMasterLoginResult(MasterLoginErrorCode.UsernameInvalid));
                         break;
 
                     case CommandMasterAuthorize _:

@@ -236,7 +236,7 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
-        public void MasterSessionGetsReadyThenServesListsAndStatsAndRefusesLogin()
+        public void MasterSessionGetsReadyThenServesListsAndStatsAndRefusesEverySignIn()
         {
             using (var server = new StandInMasterServer(Global.Logger))
             {
@@ -254,8 +254,11 @@ namespace BelnoFen.Tests.Library
                 client.Send(new CommandMasterSetUserGameStats(new[] { new GameAchievementDelta("first_win", true) }, new[] { new GameStatDelta("wins", 2) }));
                 client.Send(new CommandMasterGetUserGameStats());
                 client.Send(new CommandMasterLogin(new byte[] { 1, 2, 3 }));
+                client.Send(new CommandMasterSelectUsername("player"));
+                client.Send(new CommandMasterSteamRegisterExistingUser("player@game.lan", "password"));
+                client.Send(new CommandMasterSteamRegisterNewUser());
 
-                var received = Poll(client.PopReceivedCommands, 4, TimeSpan.FromSeconds(20));
+                var received = Poll(client.PopReceivedCommands, 7, TimeSpan.FromSeconds(20));
                 Assert.True(isReady);
                 var list = Assert.IsType<CommandMasterGetPublicServersListResult>(received[0]);
                 Assert.Equal("Test server game.lan 27015", string.Join(" ", list.Servers.Select(s => $"{s.Title} {s.Hostname} {s.Port}")));
@@ -263,7 +266,9 @@ namespace BelnoFen.Tests.Library
                 var stats = Assert.IsType<CommandMasterGetUserGameStatsResult>(received[2]);
                 Assert.Equal(new[] { "first_win" }, stats.AchievementsIds);
                 Assert.Equal("wins=2", string.Join(" ", stats.Stats.Select(s => $"{s.Id}={s.Value}")));
-                Assert.NotEqual(MasterLoginErrorCode.None, Assert.IsType<CommandMasterLoginResult>(received[3]).ErrorCode);
+                Assert.Equal(
+                    "LoginOrPasswordIncorrect UsernameInvalid LoginOrPasswordIncorrect SteamUserNotAssigned",
+                    string.Join(" ", received.Skip(3).Select(c => Assert.IsType<CommandMasterLoginResult>(c).ErrorCode)));
 
                 client.Disconnect();
             }
