@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,6 +15,7 @@ using BelnoFen.GameEngine.Common.DataStructures;
 using BelnoFen.GameEngine.Common.Helpers;
 using BelnoFen.GameEngine.Common.MasterserverClient;
 using BelnoFen.GameEngine.Common.Network;
+using BelnoFen.GameEngine.Common.Network.IPC;
 using BelnoFen.GameEngine.Common.Network.RUDP;
 using BelnoFen.GameEngine.Common.Network.TCP;
 using Lidgren.Network;
@@ -92,6 +94,38 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
+        public void TcpClientDisconnectDuringAConnectAttemptEndsItQuietly()
+        {
+            // a backlog of one, taken by the first connect, leaves the next connect unanswered
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(0);
+            try
+            {
+                var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+                using (var first = new TcpClient())
+                {
+                    first.Connect(IPAddress.Loopback, port);
+                    var client = CreateTcpClient(port);
+                    Exception error = null;
+                    var connecting = new Thread(() => error = Record.Exception(client.Connect));
+                    connecting.Start();
+                    Assert.True(SpinWait.SpinUntil(() => client.IsConnecting, Timeout));
+                    // lets the attempt reach its wait for the connect
+                    Thread.Sleep(300);
+
+                    Assert.Null(Record.Exception(client.Disconnect));
+                    Assert.True(connecting.Join(Timeout));
+                    Assert.Equal(SocketError.ConnectionAborted, Assert.IsType<SocketException>(error).SocketErrorCode);
+                    Assert.False(client.IsConnected);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void ReliableUdpClientExchangesCommandsWithALidgrenServer()
         {
             var port = SocketPortUtility.FindFreePortUDP();
@@ -134,7 +168,75 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
-        public void MasterSessionGetsReadyThenServesListsAndStatsAndRefusesLogin()
+        public void ReliableUdpClientConnectsEveryTimeToALiveServer()
+        {
+            var port = SocketPortUtility.FindFreePortUDP();
+            var server = new NetServer(new NetPeerConfiguration("BelnoFen.Tests") { LocalAddress = IPAddress.Loopback, Port = port });
+            server.Start();
+            try
+            {
+                // a new client for each attempt, as the master client makes; the server's Connected
+                // status may come before the processing cycle first waits for a message
+                for (var i = 0; i < 60; i++)
+                {
+                    var client = new LidgrenSocketClient<LidgrenSocketConnection>(
+                        Global.NetworkCommandBinder, c => null, Global.Logger, "127.0.0.1", port,
+                        Constants.NetworkBufferSize, Constants.MasterServerMaxDataPacketSize, Timeout, Timeout, "BelnoFen.Tests");
+                    client.Connect();
+                    client.Disconnect();
+                }
+            }
+            finally
+            {
+                server.Shutdown("done");
+            }
+        }
+
+        [Fact]
+        public void IpcClientSendsAndReceivesCommandsAndRetriesTheSamePipe()
+        {
+            var port = SocketPortUtility.FindFreePortTCP();
+            // the constructor refuses any system but Windows, though Mono has named pipes here too
+            var operatingSystem = typeof(OSHelper).GetField(nameof(OSHelper.OperatingSystem));
+            var realOperatingSystem = operatingSystem.GetValue(null);
+            operatingSystem.SetValue(null, GameEngine.Common.Enums.OperatingSystem.Windows);
+            IpcClient<LidgrenSocketConnection> client;
+            try
+            {
+                client = new IpcClient<LidgrenSocketConnection>(
+                    Global.NetworkCommandBinder, c => null, Global.Logger, "127.0.0.1", port,
+                    Constants.NetworkBufferSize, Constants.MasterServerMaxDataPacketSize, Timeout, TimeSpan.FromSeconds(0.5), "bfnet", port);
+            }
+            finally
+            {
+                operatingSystem.SetValue(null, realOperatingSystem);
+            }
+
+            // no server answers the first attempt; the retry goes to the same pipe
+            Assert.Throws<TimeoutException>(client.Connect);
+            using (var server = new NamedPipeServerStream("bfnet" + port, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                var accepted = server.BeginWaitForConnection(null, null);
+                client.Connect();
+                server.EndWaitForConnection(accepted);
+                Assert.True(client.WasConnected);
+
+                client.Send(new DataPacket(new CommandNetworkTest(new byte[] { 1, 2, 3 })));
+                var buffer = new byte[1024];
+                var count = server.Read(buffer, 0, buffer.Length);
+                var sent = (CommandNetworkTest)Global.NetworkCommandBinder(
+                    DataPacket.Parse(DataPacketSize.Read(buffer), new ByteArraySegment(buffer, count), EmptyCryptoProvider.Instance, null));
+                Assert.Equal(new byte[] { 1, 2, 3 }, sent.Data);
+
+                var bytes = ToBytes(new CommandNetworkTest(new byte[] { 4 }));
+                server.Write(bytes, 0, bytes.Length);
+                Assert.Equal(new byte[] { 4 }, ((CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single()).Data);
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void MasterSessionGetsReadyThenServesListsAndStatsAndRefusesEverySignIn()
         {
             using (var server = new StandInMasterServer(Global.Logger))
             {
@@ -152,8 +254,11 @@ namespace BelnoFen.Tests.Library
                 client.Send(new CommandMasterSetUserGameStats(new[] { new GameAchievementDelta("first_win", true) }, new[] { new GameStatDelta("wins", 2) }));
                 client.Send(new CommandMasterGetUserGameStats());
                 client.Send(new CommandMasterLogin(new byte[] { 1, 2, 3 }));
+                client.Send(new CommandMasterSelectUsername("player"));
+                client.Send(new CommandMasterSteamRegisterExistingUser("player@game.lan", "password"));
+                client.Send(new CommandMasterSteamRegisterNewUser());
 
-                var received = Poll(client.PopReceivedCommands, 4, TimeSpan.FromSeconds(20));
+                var received = Poll(client.PopReceivedCommands, 7, TimeSpan.FromSeconds(20));
                 Assert.True(isReady);
                 var list = Assert.IsType<CommandMasterGetPublicServersListResult>(received[0]);
                 Assert.Equal("Test server game.lan 27015", string.Join(" ", list.Servers.Select(s => $"{s.Title} {s.Hostname} {s.Port}")));
@@ -161,7 +266,9 @@ namespace BelnoFen.Tests.Library
                 var stats = Assert.IsType<CommandMasterGetUserGameStatsResult>(received[2]);
                 Assert.Equal(new[] { "first_win" }, stats.AchievementsIds);
                 Assert.Equal("wins=2", string.Join(" ", stats.Stats.Select(s => $"{s.Id}={s.Value}")));
-                Assert.NotEqual(MasterLoginErrorCode.None, Assert.IsType<CommandMasterLoginResult>(received[3]).ErrorCode);
+                Assert.Equal(
+                    "LoginOrPasswordIncorrect UsernameInvalid LoginOrPasswordIncorrect SteamUserNotAssigned",
+                    string.Join(" ", received.Skip(3).Select(c => Assert.IsType<CommandMasterLoginResult>(c).ErrorCode)));
 
                 client.Disconnect();
             }
