@@ -1,8 +1,9 @@
 /*
  * Turns exceptions and stack traces into readable text for the loggers. GetExceptionString walks
  * the inner-exception chain and writes each exception's type and message followed by its stack
- * trace. The stack trace writer skips its own frames and any frame from a type whose full name
- * contains Logger, so traces point at the code that did the logging.
+ * trace. The stack trace writer skips its own frames, frames without a method (Mono gives some),
+ * and any frame from a type whose full name contains Logger, so traces point at the code that did
+ * the logging.
  */
 namespace BelnoFen.GameEngine.Common.Logging
 {
@@ -67,6 +68,12 @@ namespace BelnoFen.GameEngine.Common.Logging
                 }
 
                 var method = frame.GetMethod();
+                // Mono gives some frames no method, such as those of I/O calls.
+                if (method == null)
+                {
+                    continue;
+                }
+
                 var methodDeclaringType = method.DeclaringType;
 
                 // we don't log yet more frames about logging

@@ -60,7 +60,9 @@ namespace BelnoFen.Tests.Library
         public void ConfigNamingAMissingOrOlderModIsRepaired()
         {
             ModsCatalog.Init();
-            File.WriteAllText(PathHelper.ModsConfigFilePath, "<mods><mod>core_1.0</mod><mod>missing_1.0</mod><mod>packmod_0.9</mod></mods>");
+            // The deleted mod folder's I/O error is logged with its stack trace before the repair.
+            var deleted = $"<unpacked_mod><mod_id>gone_1.0</mod_id><path>{this.folder["dynamic/Mods/gone"]}</path></unpacked_mod>";
+            File.WriteAllText(PathHelper.ModsConfigFilePath, $"<mods><mod>core_1.0</mod><mod>missing_1.0</mod>{deleted}<mod>packmod_0.9</mod></mods>");
 
             var mods = ModsCatalog.GetModsFromConfig(AllTypes, out _, false);
 
