@@ -476,8 +476,9 @@ namespace BelnoFen.GameEngine.Common.Config
 
         /// <summary>
         /// Null becomes an empty string and bools become byte 1 or 0, then every value is stored
-        /// through ToString. For example, SetSetting(x, true) stores "1", which GetBool reads as
-        /// true. A temporary write leaves the persisted value alone and is never saved.
+        /// as invariant-culture text, as the getters parse it. For example, SetSetting(x, true)
+        /// stores "1", which GetBool reads as true, and SetSetting(x, 0.5) stores "0.5" under any
+        /// culture. A temporary write leaves the persisted value alone and is never saved.
         /// </summary>
         public void SetSetting(object settingName, object settingValue, bool isTemporary = false)
         {
@@ -495,11 +496,11 @@ namespace BelnoFen.GameEngine.Common.Config
 
             if (dictionary.ContainsKey(settingName))
             {
-                dictionary[settingName] = settingValue.ToString();
+                dictionary[settingName] = Convert.ToString(settingValue, CultureInfo.InvariantCulture);
             }
             else
             {
-                dictionary.Add(settingName, settingValue.ToString());
+                dictionary.Add(settingName, Convert.ToString(settingValue, CultureInfo.InvariantCulture));
             }
 
             // Removing the override lets the value just written be visible through GetSetting.

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.Config;
 using Xunit;
@@ -97,6 +98,29 @@ namespace BelnoFen.Tests.Library
             var obsolete = new TestConfig();
             Assert.False(obsolete.LoadSettings());
             Assert.True(obsolete.GetBool(GameSettings.Music));
+        }
+
+        [Fact]
+        public void SettingsSetUnderAnotherCultureReadBackTheSameAfterSaving()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var config = new TestConfig();
+                config.LoadSettings();
+                config.SetSetting(GameSettings.Volume, 0.25);
+                Assert.Equal(0.25, config.GetDouble(GameSettings.Volume));
+                config.SaveSettings();
+
+                var reloaded = new TestConfig();
+                reloaded.LoadSettings();
+                Assert.Equal(0.25f, reloaded.GetSingle(GameSettings.Volume));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
