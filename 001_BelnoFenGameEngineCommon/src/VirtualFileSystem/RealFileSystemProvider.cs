@@ -395,35 +395,29 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
             var folderFiles = new Dictionary<string, string>(
                 this.folderFiles[modName],
                 StringComparer.OrdinalIgnoreCase);
-            // Add throws if the virtual path is already indexed, as it would be for a Created
-            // event on a known path.
-            folderFiles.Add(virtualPath, fullpath);
+            // A path already indexed, as a rename over an existing file gives, is replaced.
+            folderFiles[virtualPath] = fullpath;
             this.folderFiles[modName] = folderFiles;
 
             var modFiles = new List<VirtualFile>(this.ModsFiles[modName]);
+            modFiles.Remove(this.FindModFile(modName, virtualPath));
             modFiles.Add(createdVirtualFile);
             this.ModsFiles[modName] = modFiles;
 
-            var files = new Dictionary<string, VirtualFile>(
-                this.Files,
-                StringComparer.OrdinalIgnoreCase);
-            // Also throws when any other folder already contributes the same virtual path.
-            files.Add(virtualPath, createdVirtualFile);
-            this.Files = files;
-
+            this.ResolveFile(virtualPath);
             return true;
         }
 
         /// <summary>
-        /// Returns false and changes nothing when Find yields no entry for the virtual path.
-        /// Otherwise it removes the entry from all three collections using the same copy-and-swap
-        /// pattern.
+        /// Returns false and changes nothing when the folder holds no file at the virtual path.
+        /// Otherwise it removes the entry from the folder's collections using the same
+        /// copy-and-swap pattern, and the path falls back to a folder beneath that holds it.
         /// </summary>
         private bool InternalDeleteFile(string fullpath, string modName, out VirtualFile removedVirtualFile)
         {
             var virtualPath = this.GetVirtualPath(fullpath, modName);
 
-            removedVirtualFile = this.Files.Find(virtualPath);
+            removedVirtualFile = this.FindModFile(modName, virtualPath);
             if (removedVirtualFile == null)
             {
                 return false;
@@ -439,13 +433,36 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
             modFiles.Remove(removedVirtualFile);
             this.ModsFiles[modName] = modFiles;
 
+            this.ResolveFile(virtualPath);
+            return true;
+        }
+
+        private VirtualFile FindModFile(string modName, string virtualPath)
+        {
+            return this.ModsFiles[modName].FirstOrDefault(file => string.Equals(file.Path, virtualPath, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Points the virtual path at the file of the last folder, in Init's order, that holds it,
+        /// so a later mod overrides an earlier one; with no such folder the path is dropped. Files
+        /// is swapped for a new copy.
+        /// </summary>
+        private void ResolveFile(string virtualPath)
+        {
             var files = new Dictionary<string, VirtualFile>(
                 this.Files,
                 StringComparer.OrdinalIgnoreCase);
             files.Remove(virtualPath);
-            this.Files = files;
+            foreach (var folderName in this.folderFiles.Keys)
+            {
+                var file = this.FindModFile(folderName, virtualPath);
+                if (file != null)
+                {
+                    files[virtualPath] = file;
+                }
+            }
 
-            return true;
+            this.Files = files;
         }
 
         /// <summary>

@@ -107,6 +107,32 @@ namespace BelnoFen.Tests.Library
             }
         }
 
+        [Fact]
+        public void ChangesOnAnIndexedPathResolveAsAFreshScanWould()
+        {
+            var core = this.folder.Write("core", CoreFiles);
+            var mod = this.folder.Write("mod", ModFiles);
+            var changes = new BlockingCollection<VirtualFileChangedArgs>();
+            using (var fileSystem = (RealFileSystemProvider)FileSystemProviderFactory.CreateProvider(core, new[] { mod }, true))
+            {
+                fileSystem.FileChanged += changes.Add;
+
+                // Saved as editors save: written aside, then renamed over the file.
+                File.Replace(Path.Combine(this.folder.Write("core", "readme.tmp", "new readme"), "readme.tmp"), Path.Combine(core, "readme.txt"), null);
+                WaitFor(changes, c => c.VirtualFileCurrent?.Path == "readme.txt");
+                Assert.Equal("new readme", fileSystem.LoadFileContent("readme.txt"));
+
+                // A mod's new file overrides the core's, and removing a mod's override reveals the core's.
+                this.folder.Write("mod", "readme.txt", "mod readme");
+                WaitFor(changes, c => c.VirtualFileCurrent?.ModName == mod && c.VirtualFileCurrent.Path == "readme.txt");
+                Assert.Equal("mod readme", fileSystem.LoadFileContent("readme.txt"));
+
+                File.Delete(Path.Combine(mod, "data", "a.txt"));
+                WaitFor(changes, c => c.VirtualFileOld?.Path == "data/a.txt");
+                Assert.Equal("core a", fileSystem.LoadFileContent("data/a.txt"));
+            }
+        }
+
         /// <summary>
         /// Waits a few seconds at most for a change that matches, skipping the others (a platform
         /// may report one write as several changes).
