@@ -90,13 +90,25 @@ namespace BelnoFen.GameEngine.Common.DataStructures
         }
 
         /// <summary>
-        /// Returns byte array segment from buffer manager.
+        /// Returns byte array segment from buffer manager, filled with length bytes (reads repeat
+        /// until then; the end of the stream before that throws EndOfStreamException).
         /// You must return it to buffer manager after using is done
         /// </summary>
         public ByteArraySegment ReadBytesAsSegment(int length)
         {
             var segment = Global.BufferManager.TakeBuffer(length);
-            this.binaryReader.Read(segment.Data, 0, length);
+            for (var offset = 0; offset < length;)
+            {
+                var read = this.binaryReader.Read(segment.Data, offset, length - offset);
+                if (read == 0)
+                {
+                    Global.BufferManager.ReturnBuffer(ref segment);
+                    throw new EndOfStreamException();
+                }
+
+                offset += read;
+            }
+
             return segment;
         }
 

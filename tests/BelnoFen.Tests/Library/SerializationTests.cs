@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.DataStructures;
 using BelnoFen.GameEngine.Common.Extensions;
@@ -71,6 +72,24 @@ namespace BelnoFen.Tests.Library
             Assert.Equal(0, segment.Length);
         }
 
+        [Fact]
+        public void StreamReadsCollectEveryByteOfShortReads()
+        {
+            var data = new byte[100];
+            for (var i = 0; i < data.Length; i++)
+            {
+                data[i] = (byte)(i + 1);
+            }
+
+            using (var reader = new BinaryReaderWrapper(new TrickleStream(data)))
+            {
+                var segment = reader.ReadBytesAsSegment(60);
+                Assert.Equal(data.Take(60), segment.CloneDataWithExactSize());
+                Global.BufferManager.ReturnBuffer(ref segment);
+                Assert.Throws<EndOfStreamException>(() => reader.ReadBytesAsSegment(41));
+            }
+        }
+
         [Theory]
         [InlineData(0u, 1)]
         [InlineData(0x7Fu, 1)]
@@ -115,6 +134,19 @@ namespace BelnoFen.Tests.Library
             Assert.Equal(0, manager.TakeBuffer(0).Length);
             Assert.Throws<Exception>(() => manager.TakeBuffer(5000));
             Assert.Throws<Exception>(() => manager.TakeBuffer(-1));
+        }
+
+        /// <summary>A stream whose reads return at most 7 bytes, as a network stream may.</summary>
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 7));
+            }
         }
     }
 }
