@@ -1,7 +1,7 @@
 /*
  * Copies and reads streams through pooled buffers from Global.BufferManager instead of new arrays.
  * CopyTo either pumps until the input ends or, given a known length, pre-sizes the output and
- * demands exactly that many bytes. The ReadAllBytes overloads collect input into a pooled memory
+ * demands exactly that many bytes, over as many reads as the input takes. The ReadAllBytes overloads collect input into a pooled memory
  * stream and return an array from it, while ReadAllBytesToBuffer hands the pooled stream to the
  * caller, who must dispose it.
  */
@@ -73,19 +73,19 @@ namespace BelnoFen.GameEngine.Common.Extensions
                         break;
                     }
 
-                    position = requestedNextBufferEndOffset;
-
                     var read = input.Read(
                         buffer,
                         0,
                         sizeRequested);
 
-                    // Any read that returns fewer bytes than requested throws, so knownLength must
-                    // not exceed what the input holds; bytes past knownLength are left unread.
-                    if (sizeRequested != read)
+                    // A read may return fewer bytes than requested; only the end of the input
+                    // before knownLength throws, and bytes past knownLength are left unread.
+                    if (read == 0)
                     {
                         throw new Exception("There are not enough bytes in the input stream");
                     }
+
+                    position += read;
 
                     output.Write(buffer, 0, read);
                 }

@@ -88,6 +88,11 @@ namespace BelnoFen.Tests.Library
                 Global.BufferManager.ReturnBuffer(ref segment);
                 Assert.Throws<EndOfStreamException>(() => reader.ReadBytesAsSegment(41));
             }
+
+            var copy = new MemoryStream();
+            new TrickleStream(data).CopyTo(copy, 100L);
+            Assert.Equal(data, copy.ToArray());
+            Assert.Throws<Exception>(() => new TrickleStream(data).CopyTo(new MemoryStream(), 101L));
         }
 
         [Theory]
