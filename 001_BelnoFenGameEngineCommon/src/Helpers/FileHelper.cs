@@ -331,14 +331,19 @@ namespace BelnoFen.GameEngine.Common.Helpers
         }
 
         /// <summary>
-        /// The source must exist; the target folder is created and any existing target file deleted
-        /// before File.Move.
+        /// The source must exist; the target folder is created and an existing target file is
+        /// deleted before File.Move when overwrite is set, else refused.
         /// </summary>
         public static void MoveFile(string pathFrom, string pathTo, bool overwrite)
         {
             if (!File.Exists(pathFrom))
             {
                 throw new FileNotFoundException("File not found", pathFrom);
+            }
+
+            if (!overwrite && File.Exists(pathTo))
+            {
+                throw new Exception("File exists and will not be overwritten: " + pathTo);
             }
 
             try

@@ -58,6 +58,11 @@ namespace BelnoFen.Tests.Library
             Assert.ThrowsAny<Exception>(() => FileHelper.MoveDirectory(source, moved, overwrite: false));
             FileHelper.MoveDirectory(source, moved, overwrite: true);
             Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(Path.Combine(moved, "a.txt")));
+            var file = Path.Combine(moved, "sub", "b.txt");
+            Assert.ThrowsAny<Exception>(() => FileHelper.MoveFile(Path.Combine(moved, "a.txt"), file, overwrite: false));
+            Assert.Equal(new byte[] { 2, 3 }, File.ReadAllBytes(file));
+            FileHelper.MoveFile(Path.Combine(moved, "a.txt"), file, overwrite: true);
+            Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(file));
 
             FileHelper.DeleteEmptySubDirectoriesInDirectory(moved);
             Assert.False(Directory.Exists(Path.Combine(moved, "empty")));
