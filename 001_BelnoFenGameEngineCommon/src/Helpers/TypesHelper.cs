@@ -218,7 +218,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
             while (type != typeof(object) && type != null)
             {
                 var fieldsInfos = type.GetFields(bindingFlags);
-                foreach (var fieldInfo in fieldsInfos)
+                foreach (var fieldInfo in Enumerable.Reverse(fieldsInfos))
                 {
                     fields.Add(fieldInfo);
                 }
@@ -226,8 +226,9 @@ namespace BelnoFen.GameEngine.Common.Helpers
                 type = type.BaseType;
             }
 
-            // Fields are collected from the most derived type up, and reversing puts the topmost
-            // base type's fields first and the starting type's own fields last.
+            // Fields are collected from the most derived type up, each type's own backwards, and
+            // reversing puts the topmost base type's fields first and the starting type's own
+            // fields last, each type's in source order.
             fields.Reverse();
             return fields;
         }

@@ -89,7 +89,7 @@ namespace BelnoFen.Tests.Library
 
             const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             Assert.Equal(
-                new[] { "baseField", "Shared", "derivedField", "Shared" },
+                new[] { "Shared", "baseField", "Shared", "derivedField" },
                 typeof(Derived).GetFieldsInSelfAndParentAsList(Flags).Select(f => f.Name));
             Assert.Same(
                 typeof(Derived).GetField("Shared"),
