@@ -256,7 +256,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
             while (type != typeof(object) && type != null)
             {
                 var methodsInfos = type.GetMethods(bindingFlags);
-                foreach (var fieldInfo in methodsInfos)
+                foreach (var fieldInfo in Enumerable.Reverse(methodsInfos))
                 {
                     methods.Add(fieldInfo);
                 }
@@ -264,6 +264,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
                 type = type.BaseType;
             }
 
+            // As with fields: base types first, each type's methods in source order.
             methods.Reverse();
             return methods;
         }

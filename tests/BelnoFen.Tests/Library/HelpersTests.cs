@@ -91,6 +91,9 @@ namespace BelnoFen.Tests.Library
             Assert.Equal(
                 new[] { "Shared", "baseField", "Shared", "derivedField" },
                 typeof(Derived).GetFieldsInSelfAndParentAsList(Flags).Select(f => f.Name));
+            Assert.Equal(
+                new[] { "First", "Second", "Third" },
+                typeof(Derived).GetMethodsInSelfAndParentTypes(Flags).Select(m => m.Name));
             Assert.Same(
                 typeof(Derived).GetField("Shared"),
                 typeof(Derived).GetFieldsInSelfAndParent(Flags).Single(f => f.Name == "Shared"));
@@ -131,6 +134,14 @@ namespace BelnoFen.Tests.Library
             public int Shared;
 
             private int baseField;
+
+            public void First()
+            {
+            }
+
+            public void Second()
+            {
+            }
         }
 
         private class Derived : Base
@@ -138,6 +149,10 @@ namespace BelnoFen.Tests.Library
             public new int Shared;
 
             private int derivedField;
+
+            public void Third()
+            {
+            }
         }
 #pragma warning restore 169, 649
     }
