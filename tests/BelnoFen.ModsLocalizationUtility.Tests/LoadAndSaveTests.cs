@@ -5,6 +5,7 @@ using System.Linq;
 using System.Resources;
 using System.Xml.Linq;
 using BelnoFen.ModsLocalizationUtility.DAL;
+using BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions;
 using BelnoFen.ModsLocalizationUtility.Helpers;
 using Xunit;
 
@@ -53,6 +54,16 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
                     "scripts/s.js|game.SendNotification(): 2/1|Alert|",
                     "scripts/s.js|game.SendNotification(): 2/2|Enemy near|",
                     "scripts/s.js|topic.AddPhrase(): 3|Go|");
+
+                // Two calls of one token on a line, each with its own text, get a key each.
+                var script = CoreFolder.Row(tabs[3], "topic.AddPhrase(): 3").FileLocalizationData;
+                var special = new SpecialScriptEntryDefinition("topic.AddPhrase", 0, 1);
+                special.Parse(4, 60, "npc, \"One\"", script);
+                special.Parse(4, 90, "npc, \"Two\"", script);
+                Assert.Equal(
+                    new[] { "One", "Two" },
+                    script.Variables.Keys.Where(k => k.StartsWith("topic.AddPhrase(): 4"))
+                          .Select(k => script.LocalizationFilesDictionary["en_us"].Dictionary[k].GetEditableText()));
             }
         }
 

@@ -47,9 +47,14 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
                 return;
             }
 
-            // Key is built from the token and line number, so two calls of the same token on one
-            // line give the same key and Add throws on the second.
+            // Key is built from the token and line number; a later call of the same token on the
+            // same line adds its file position, so each call keeps a key of its own.
             var key = $"{Token}(): {lineNumber.ToString(CultureInfo.InvariantCulture)}";
+            if (fileLocalizationData.Variables.ContainsKey(key))
+            {
+                key += $" @{filePosition.ToString(CultureInfo.InvariantCulture)}";
+            }
+
             fileLocalizationData.Variables.Add(
                 key,
                 new JavascriptLocalizableVariable(
