@@ -71,9 +71,14 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
                 return;
             }
 
-            // Same key scheme as the special definition: token plus invariant line number, unique
-            // per line only.
+            // Same key scheme as the special definition: token plus invariant line number, and
+            // the file position for a later call of the token on the same line.
             var key = $"{Token}(): {lineNumber.ToString(CultureInfo.InvariantCulture)}";
+            if (variables.ContainsKey(key))
+            {
+                key += $" @{filePosition.ToString(CultureInfo.InvariantCulture)}";
+            }
+
             variables.Add(
                 key,
                 new JavascriptLocalizableVariable(Token, key, lineNumber, filePosition, parameters, true, ShortName,
