@@ -197,9 +197,14 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
             }
 
             // Literal text gets a synthetic key from the token, line and parameter index, e.g.
-            // "Foo(): 12/1". Two such calls of the same token on one line make Add throw.
+            // "Foo(): 12/1"; a later call of the same token on the same line adds its file
+            // position, e.g. "Foo(): 12/1 @340".
             paramName =
                 $"{this.Token}(): {lineNumber.ToString(CultureInfo.InvariantCulture)}/{parameterIndex}";
+            if (newVariables.ContainsKey(paramName))
+            {
+                paramName += $" @{filePosition.ToString(CultureInfo.InvariantCulture)}";
+            }
 
             var customVariable = new JavascriptLocalizableVariable(
                 this.Token,
