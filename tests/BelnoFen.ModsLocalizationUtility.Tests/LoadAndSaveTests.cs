@@ -113,6 +113,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         {
             using (var core = new CoreFolder())
             {
+                // A second call on one line stays a call of its own.
+                core.Write("scripts/s.js", core.Read("scripts/s.js").Replace("(\"Go\");", "(\"Go\"); topic.AddPhrase(\"Stop\");"));
                 var tabs = core.Load();
                 var texts = Texts(CoreFolder.All(tabs));
                 foreach (var row in CoreFolder.All(tabs))
@@ -124,6 +126,7 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
 
                 Assert.Equal(texts, Texts(CoreFolder.All(core.Load())));
                 Assert.Contains("topic.AddPhrase($p0001); // Existing\r\n", core.Read("topics/t.js"));
+                Assert.Contains("topic.AddPhrase($p0001); // Go\r\ntopic.AddPhrase($p0002); // Stop\r\n", core.Read("scripts/s.js"));
             }
         }
 

@@ -87,13 +87,25 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
             var  lastChar           = ' ';
             var  searchingForStop   = false;
             var  hasSemicolonBefore = false;
+            var  hasCommentAfter    = false;
             int  i;
             char c;
             // Scans until the newline that follows an unquoted semicolon, so the trailing comment
-            // on the same line is included in the block.
+            // on the same line is included in the block; code after the semicolon on that line is
+            // the next statement, and the block ends before it.
             for (i = startIndex; i < scriptBody.Length && !searchingForStop; i++)
             {
                 c = scriptBody[i];
+                if (hasSemicolonBefore && !hasCommentAfter && !char.IsWhiteSpace(c))
+                {
+                    if (c != '/')
+                    {
+                        return i;
+                    }
+
+                    hasCommentAfter = true;
+                }
+
                 switch (c)
                 {
                     case '"':
