@@ -33,6 +33,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         {
             using (var core = new CoreFolder())
             {
+                // A variable that two elements name is one row.
+                core.Write("items/ship.xml", "<ship><title>Ship</title><description>$ship_desc</description><text>$ship_desc</text></ship>");
                 var tabs = core.Load();
 
                 // Extracted XML keys keep the id's letters lower-cased; ui_gone has no English text.
@@ -41,7 +43,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
                     "items/items.xml|$big_gun_title|Big Gun|",
                     "items/items.xml|$pig_gun_title|Pig Gun|",
                     "items/items.xml|$pig_desc|Pink \\\"pig\\\"|Rosa Schwein",
-                    "items/ship.xml|title|Ship|");
+                    "items/ship.xml|title|Ship|",
+                    "items/ship.xml|$ship_desc||");
                 CoreFolder.AssertRows(tabs[1], "languages/ui.xml|ui_ok|OK|Gut", "languages/ui.xml|ui_quit|Quit|");
                 CoreFolder.AssertRows(
                     tabs[2],

@@ -164,11 +164,9 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Xmls
 
                     if (value.StartsWith("$"))
                     {
-                        // Add throws on a duplicate key, so the same "$" variable appearing twice
-                        // in one XML fails the load.
-                        localizableFileData.Variables.Add(
-                            value,
-                            new XmlLocalizableVariable(value, line, false, null));
+                        // The same "$" variable in several elements of one XML is one variable,
+                        // at the line of its last element.
+                        localizableFileData.Variables[value] = new XmlLocalizableVariable(value, line, false, null);
                     }
                     else
                     {
