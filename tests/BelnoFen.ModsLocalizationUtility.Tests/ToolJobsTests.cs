@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using BelnoFen.ModsLocalizationUtility;
 using BelnoFen.ModsLocalizationUtility.Config;
 using BelnoFen.ModsLocalizationUtility.DAL;
+using BelnoFen.ModsLocalizationUtility.DAL.LocalizableVariables;
 using BelnoFen.ModsLocalizationUtility.Helpers;
 using BelnoFen.ModsLocalizationUtility.ViewModels;
 using Xunit;
@@ -19,7 +20,9 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         {
             using (var core = new CoreFolder())
             {
-                var rows = CoreFolder.All(core.Load());
+                // A row without a de translation gets an empty de cell, which imports as no change.
+                var bare = new TableLocalizationEntry(new XmlLocalizableVariable("x", 0, false, null), null, "x.xml", new Dictionary<string, string> { { "en_us", "X" } });
+                var rows = CoreFolder.All(core.Load()).Concat(new[] { bare }).ToArray();
                 var csv = Path.Combine(core.Root, "texts.csv");
                 LocalizationImportExportUtility.Export(rows, csv);
                 File.WriteAllText(csv, File.ReadAllText(csv).Replace("\"Gut\"", "\"Sehr, \"\"gut\"\"\""));

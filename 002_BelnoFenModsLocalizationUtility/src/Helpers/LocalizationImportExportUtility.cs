@@ -182,9 +182,8 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
 
                     foreach (var language in csvLanguages)
                     {
-                        // The indexer throws if this entry lacks the language, even though the
-                        // language exists on some other entry.
-                        var currentValue = localizationEntry.Translations[language];
+                        // An entry lacking the language reads as empty, as Export writes its cell.
+                        var currentValue = localizationEntry.Translations.TryGetValue(language, out var value) ? value : string.Empty;
                         var newValue = csvEntry[language];
 
                         // Only real changes are applied and counted, so re-importing an unchanged
