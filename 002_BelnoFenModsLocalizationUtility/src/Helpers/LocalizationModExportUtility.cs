@@ -98,15 +98,16 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
             var saveDataPath = Path.Combine(modSaveRootPath, "data");
             FileHelper.CreateDirectoryIfNotExists(saveDataPath);
 
-            var matchTxt = selectedLanguage + ".txt";
+            var matchTxt = "." + selectedLanguage + ".txt";
             var matchXml = selectedLanguage + ".xml";
 
             foreach (var file in filesAll)
             {
-                // Matches by suffix, case-insensitively, so a name like "xfr.txt" also matches for
-                // "fr".
+                // Matches by suffix, case-insensitively: the localization files "<name>.fr.txt" and
+                // the language definition, an XML whose name starts with "language", for "fr".
                 if (!file.EndsWith(matchTxt, StringComparison.InvariantCultureIgnoreCase)
-                    && !file.EndsWith(matchXml, StringComparison.InvariantCultureIgnoreCase))
+                    && !(file.EndsWith(matchXml, StringComparison.InvariantCultureIgnoreCase)
+                         && Path.GetFileName(file).StartsWith("language")))
                 {
                     continue;
                 }
