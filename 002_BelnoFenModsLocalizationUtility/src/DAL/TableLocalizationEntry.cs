@@ -139,8 +139,10 @@ namespace BelnoFen.ModsLocalizationUtility.DAL
                 return;
             }
 
-            // Restoring through the setter can set IsModified even when the value was unchanged.
+            // Restoring through the setter sets the modified flag, so the flag is restored after
+            // it, as the translations are with theirs.
             this.Value = this.backupCopy.Value;
+            this.isModified = this.backupCopy.isModified;
             this.Translations = backupCopy.Translations;
 
             this.EndEdit();
