@@ -5,6 +5,7 @@ using System.Linq;
 using System.Resources;
 using System.Xml.Linq;
 using BelnoFen.ModsLocalizationUtility.DAL;
+using BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions;
 using BelnoFen.ModsLocalizationUtility.Helpers;
 using Xunit;
 
@@ -32,6 +33,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         {
             using (var core = new CoreFolder())
             {
+                // A variable that two elements name is one row.
+                core.Write("items/ship.xml", "<ship><title>Ship</title><description>$ship_desc</description><text>$ship_desc</text></ship>");
                 var tabs = core.Load();
 
                 // Extracted XML keys keep the id's letters lower-cased; ui_gone has no English text.
@@ -40,7 +43,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
                     "items/items.xml|$big_gun_title|Big Gun|",
                     "items/items.xml|$pig_gun_title|Pig Gun|",
                     "items/items.xml|$pig_desc|Pink \\\"pig\\\"|Rosa Schwein",
-                    "items/ship.xml|title|Ship|");
+                    "items/ship.xml|title|Ship|",
+                    "items/ship.xml|$ship_desc||");
                 CoreFolder.AssertRows(tabs[1], "languages/ui.xml|ui_ok|OK|Gut", "languages/ui.xml|ui_quit|Quit|");
                 CoreFolder.AssertRows(
                     tabs[2],
@@ -53,6 +57,16 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
                     "scripts/s.js|game.SendNotification(): 2/1|Alert|",
                     "scripts/s.js|game.SendNotification(): 2/2|Enemy near|",
                     "scripts/s.js|topic.AddPhrase(): 3|Go|");
+
+                // Two calls of one token on a line, each with its own text, get a key each.
+                var script = CoreFolder.Row(tabs[3], "topic.AddPhrase(): 3").FileLocalizationData;
+                var special = new SpecialScriptEntryDefinition("topic.AddPhrase", 0, 1);
+                special.Parse(4, 60, "npc, \"One\"", script);
+                special.Parse(4, 90, "npc, \"Two\"", script);
+                Assert.Equal(
+                    new[] { "One", "Two" },
+                    script.Variables.Keys.Where(k => k.StartsWith("topic.AddPhrase(): 4"))
+                          .Select(k => script.LocalizationFilesDictionary["en_us"].Dictionary[k].GetEditableText()));
             }
         }
 
@@ -102,6 +116,8 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
         {
             using (var core = new CoreFolder())
             {
+                // A second call on one line stays a call of its own.
+                core.Write("scripts/s.js", core.Read("scripts/s.js").Replace("(\"Go\");", "(\"Go\"); topic.AddPhrase(\"Stop\");"));
                 var tabs = core.Load();
                 var texts = Texts(CoreFolder.All(tabs));
                 foreach (var row in CoreFolder.All(tabs))
@@ -113,6 +129,7 @@ namespace BelnoFen.ModsLocalizationUtility.Tests
 
                 Assert.Equal(texts, Texts(CoreFolder.All(core.Load())));
                 Assert.Contains("topic.AddPhrase($p0001); // Existing\r\n", core.Read("topics/t.js"));
+                Assert.Contains("topic.AddPhrase($p0001); // Go\r\ntopic.AddPhrase($p0002); // Stop\r\n", core.Read("scripts/s.js"));
             }
         }
 
