@@ -141,12 +141,12 @@ namespace BelnoFen.GameEngine.Common.Xml
 
             // Unlike ToEnum, an undefined number falls back to the default: for an enum defined as
             // 0..2, "5" returns defaultValue, while text that is not a byte still throws.
-            // Enum.IsDefined is handed a byte here, which it accepts only for enums whose
-            // underlying type is byte.
-            var value = byte.Parse(el.Value);
+            // Enum.IsDefined is handed the value as T, which it accepts whatever T's underlying
+            // type is.
             var t = typeof(T);
+            var value = Enum.ToObject(t, byte.Parse(el.Value));
             return Enum.IsDefined(t, value)
-                       ? (T)Enum.ToObject(t, value)
+                       ? (T)value
                        : defaultValue;
         }
 

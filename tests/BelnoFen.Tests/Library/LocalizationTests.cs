@@ -107,6 +107,7 @@ namespace BelnoFen.Tests.Library
                 Assert.True(el.Element("missing").ToBoolWithDefault(true));
                 Assert.Equal(XmlModDescription.GameModType.Localization, el.Element("type").ToEnumWithDefault(XmlModDescription.GameModType.Server));
                 Assert.Equal(XmlModDescription.GameModType.Server, el.Element("bad").ToEnumWithDefault(XmlModDescription.GameModType.Server));
+                Assert.Equal(DayOfWeek.Thursday, el.Element("type").ToEnumWithDefault(DayOfWeek.Sunday));
                 Assert.Equal("none", el.Element("empty").ToStringWithDefaultIfEmpty("none"));
                 Assert.Throws<FormatException>(() => el.Element("speed").ToBool());
                 var exception = Assert.Throws<XElementNotFoundException>(() => el.Element("missing").Element("inner"));
