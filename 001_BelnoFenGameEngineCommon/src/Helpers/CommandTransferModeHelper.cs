@@ -42,10 +42,10 @@ namespace BelnoFen.GameEngine.Common.Helpers
                 dictionary.Add(commandName, transferMode);
             }
 
-            // The counter is one past the last channel used, so 30 attributed names bring it to 31
-            // and throw. Thrown from a static constructor, this surfaces as a
+            // The counter is one past the last channel used, so 31 attributed names bring it to 32
+            // and pass, while a 32nd throws. Thrown from a static constructor, this surfaces as a
             // TypeInitializationException on first use of the class.
-            if (sequenceChanel >= 31)
+            if (sequenceChanel > 32)
             {
                 // channels: [1; N]
                 // 31 is max sequence channel
