@@ -403,11 +403,13 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
             try
             {
                 // The encryption reply has to go out during the handshake, before Ready, so it
-                // bypasses the queue; when not connected it is discarded, not queued.
+                // bypasses the queue; when not connected it is discarded, not queued. The network
+                // client is asked, as the poll that handles the request may run before the
+                // connecting thread has set IsConnected.
                 if (command.CommandName == CommandNameMaster.SetupEncryptionResult)
                 {
                     // don't enqueue encryption request
-                    if (this.IsConnected)
+                    if (this.networkClient.IsConnected)
                     {
                         using (var dataPacket = new DataPacket(command))
                         {

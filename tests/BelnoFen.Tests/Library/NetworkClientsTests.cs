@@ -13,6 +13,7 @@ using BelnoFen.GameEngine.Common.Commands.Implementation.Master;
 using BelnoFen.GameEngine.Common.Cryptography;
 using BelnoFen.GameEngine.Common.DataStructures;
 using BelnoFen.GameEngine.Common.Helpers;
+using BelnoFen.GameEngine.Common.Logging;
 using BelnoFen.GameEngine.Common.MasterserverClient;
 using BelnoFen.GameEngine.Common.Network;
 using BelnoFen.GameEngine.Common.Network.IPC;
@@ -240,14 +241,18 @@ namespace BelnoFen.Tests.Library
         {
             using (var server = new StandInMasterServer(Global.Logger))
             {
-                var client = new MasterServerClient(Global.NetworkCommandBinder, Global.Logger, "BelnoFen.Tests", 3)
+                // the connecting thread is held after the connect, before the master client marks
+                // itself connected, so the server's encryption request is answered in that window
+                var ready = new ManualResetEventSlim();
+                var log = new ListLogger();
+                log.NewLogEntry += e => { if (e.Message.Contains("established successfully")) ready.Wait(Timeout); };
+                var client = new MasterServerClient(Global.NetworkCommandBinder, log, "BelnoFen.Tests", 3)
                              {
                                  IsPreferTCP = true,
                                  ServerHost = "127.0.0.1",
                                  ServerPort = server.Start(0)
                              };
-                var isReady = false;
-                client.Ready += () => isReady = true;
+                client.Ready += ready.Set;
                 client.ConnectAsync();
                 client.Send(new CommandMasterRegisterPublicServer("Test server", "test_game", "1.2", "game.lan", 27015, new string[0]));
                 client.Send(new CommandMasterGetPublicServersList("test_game"));
@@ -259,7 +264,7 @@ namespace BelnoFen.Tests.Library
                 client.Send(new CommandMasterSteamRegisterNewUser());
 
                 var received = Poll(client.PopReceivedCommands, 7, TimeSpan.FromSeconds(20));
-                Assert.True(isReady);
+                Assert.True(ready.IsSet);
                 var list = Assert.IsType<CommandMasterGetPublicServersListResult>(received[0]);
                 Assert.Equal("Test server game.lan 27015", string.Join(" ", list.Servers.Select(s => $"{s.Title} {s.Hostname} {s.Port}")));
                 Assert.True(Assert.IsType<CommandMasterSetUserGameStatsResult>(received[1]).IsSuccess);
