@@ -232,8 +232,15 @@ namespace BelnoFen.Tests.Library
                 var bytes = ToBytes(new CommandNetworkTest(new byte[] { 4 }));
                 server.Write(bytes, 0, bytes.Length);
                 Assert.Equal(new byte[] { 4 }, ((CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single()).Data);
-                client.Disconnect();
+
+                // the server closes with the client's next packet read only in part: the client's
+                // pending read fails, and the link is reported dropped
+                client.Send(new DataPacket(new CommandNetworkTest(new byte[] { 5 })));
+                server.Read(buffer, 0, 1);
             }
+
+            Assert.True(SpinWait.SpinUntil(() => !client.IsConnected, Timeout));
+            Assert.True(client.WasConnectionDropped);
         }
 
         [Fact]

@@ -233,7 +233,18 @@ namespace BelnoFen.GameEngine.Common.Network.IPC
                 return;
             }
 
-            var readBytesCount = this.pipeClient.EndRead(ar);
+            int readBytesCount;
+            try
+            {
+                readBytesCount = this.pipeClient.EndRead(ar);
+            }
+            catch
+            {
+                // ignore read exception - disconnect
+                this.DisconnectInternal(true);
+                return;
+            }
+
             // A positive count appends the bytes after any leftover partial data and parses them;
             // a true result from ProcessReceive or an exception disconnects with false.
             if (readBytesCount > 0)
