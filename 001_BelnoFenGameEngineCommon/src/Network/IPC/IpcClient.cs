@@ -298,7 +298,15 @@ namespace BelnoFen.GameEngine.Common.Network.IPC
             }
 
             // otherwise continue writing
-            this.pipeClient.EndWrite(ar);
+            try
+            {
+                this.pipeClient.EndWrite(ar);
+            }
+            catch
+            {
+                // ignore write exception - disconnect
+                this.DisconnectInternal(true);
+            }
         }
     }
 }
