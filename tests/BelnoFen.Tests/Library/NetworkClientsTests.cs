@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.Commands;
@@ -159,8 +160,11 @@ namespace BelnoFen.Tests.Library
                 var received = (CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single();
                 Assert.Equal(new byte[] { 9 }, received.Data);
 
+                // the client's Lidgren peer, with its socket and thread, ends with the connection
+                var peer = (NetPeer)client.GetType().GetField("networkClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
                 client.Disconnect();
                 Assert.True(client.WasDisconnected);
+                Assert.True(SpinWait.SpinUntil(() => peer.Status == NetPeerStatus.NotRunning, Timeout));
             }
             finally
             {

@@ -273,7 +273,7 @@ namespace BelnoFen.GameEngine.Common.Network.RUDP
         /// <summary>
         /// Handles both an abort during connecting and the teardown of a live connection: it wakes
         /// the waiting ConnectInternal, opens the connect gate, stops the processing thread and
-        /// then asks Lidgren to disconnect.
+        /// then asks Lidgren to disconnect and shuts the peer down.
         /// </summary>
         protected override void OnDisconnecting(bool isConnectionDropped)
         {
@@ -322,8 +322,10 @@ namespace BelnoFen.GameEngine.Common.Network.RUDP
             }
             finally
             {
-                // Clearing the peer makes the processing thread's ReferenceEquals check fail on
-                // its next wake-up, which ends that cycle.
+                // The peer is shut down, which ends its socket and network thread; clearing it
+                // makes the processing thread's ReferenceEquals check fail on its next wake-up,
+                // which ends that cycle.
+                this.networkClient.Shutdown("disconnect");
                 this.networkClient = null;
             }
         }
