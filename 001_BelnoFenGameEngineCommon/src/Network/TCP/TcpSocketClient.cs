@@ -254,7 +254,7 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
             try
             {
                 // A synchronous completion does not raise Completed, so the handler is called here
-                // to free the buffer and reopen the gate.
+                // to free the buffer and reopen the gate; a send that throws does the same below.
                 if (!localConnection.Socket.SendAsync(this.sendEventArgs))
                 {
                     this.SendCompletedHandler(this, this.sendEventArgs);
@@ -263,10 +263,12 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
             catch (SocketException ex)
             {
                 this.Logger.Write("Socket exception: " + ex.SocketErrorCode, LogSeverity.Warning);
+                this.SendCompletedHandler(this, this.sendEventArgs);
             }
             catch (Exception ex)
             {
                 this.Logger.WriteException(ex, "Network exception", localConnection);
+                this.SendCompletedHandler(this, this.sendEventArgs);
             }
         }
 
