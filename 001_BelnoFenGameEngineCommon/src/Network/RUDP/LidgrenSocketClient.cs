@@ -537,8 +537,8 @@ namespace BelnoFen.GameEngine.Common.Network.RUDP
         private void RestartStopwatchSendQueueFlush()
         {
             // Flushes first and then restarts the timer, so the 4 s interval is counted from this
-            // flush.
-            this.networkClient.FlushSendQueue();
+            // flush; a peer that a disconnect on another thread has just cleared is skipped.
+            this.networkClient?.FlushSendQueue();
             this.stopwatchSendQueueFlush.Reset();
             this.stopwatchSendQueueFlush.Start();
         }
