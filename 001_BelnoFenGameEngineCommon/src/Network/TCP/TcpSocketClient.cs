@@ -125,17 +125,21 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
                 }
 
                 // A cancel is checked before the socket result, so a cancelled attempt reports a
-                // cancel rather than a socket error.
+                // cancel rather than a socket error; either closes the socket, as a timeout does.
                 if (!this.IsConnecting)
                 {
+                    this.clientSocket.Close();
                     throw new OperationCanceledException("Connection cancelled");
                 }
 
                 // OnDisconnecting writes ConnectionAborted into this field during a connect, so an
-                // abort also ends up in this exception.
+                // abort also ends up in this exception; it is read before the close, which ends a
+                // connect still pending with its own error.
                 if (this.connectEventArgs.SocketError != SocketError.Success)
                 {
-                    throw new SocketException((int)this.connectEventArgs.SocketError);
+                    var socketError = this.connectEventArgs.SocketError;
+                    this.clientSocket.Close();
+                    throw new SocketException((int)socketError);
                 }
 
                 var connection = new TSocketConnection();
