@@ -201,7 +201,7 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
 
                 // Only a connected socket is shut down in both directions and then closed with a
                 // one-second timeout for unsent data; a failed Shutdown is ignored so Close still
-                // runs.
+                // runs. A socket the peer has already dropped is just closed.
                 if (socket.Connected)
                 {
                     try
@@ -216,6 +216,10 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
                     {
                         socket.Close(1000);
                     }
+                }
+                else
+                {
+                    socket.Close();
                 }
             }
             catch (Exception ex)
