@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.Commands;
@@ -13,6 +14,7 @@ using BelnoFen.GameEngine.Common.Commands.Implementation.Master;
 using BelnoFen.GameEngine.Common.Cryptography;
 using BelnoFen.GameEngine.Common.DataStructures;
 using BelnoFen.GameEngine.Common.Helpers;
+using BelnoFen.GameEngine.Common.Logging;
 using BelnoFen.GameEngine.Common.MasterserverClient;
 using BelnoFen.GameEngine.Common.Network;
 using BelnoFen.GameEngine.Common.Network.IPC;
@@ -158,8 +160,11 @@ namespace BelnoFen.Tests.Library
                 var received = (CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single();
                 Assert.Equal(new byte[] { 9 }, received.Data);
 
+                // the client's Lidgren peer, with its socket and thread, ends with the connection
+                var peer = (NetPeer)client.GetType().GetField("networkClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
                 client.Disconnect();
                 Assert.True(client.WasDisconnected);
+                Assert.True(SpinWait.SpinUntil(() => peer.Status == NetPeerStatus.NotRunning, Timeout));
             }
             finally
             {
@@ -231,8 +236,15 @@ namespace BelnoFen.Tests.Library
                 var bytes = ToBytes(new CommandNetworkTest(new byte[] { 4 }));
                 server.Write(bytes, 0, bytes.Length);
                 Assert.Equal(new byte[] { 4 }, ((CommandNetworkTest)Poll(client.PopReceivedCommands, 1).Single()).Data);
-                client.Disconnect();
+
+                // the server closes with the client's next packet read only in part: the client's
+                // pending read fails, and the link is reported dropped
+                client.Send(new DataPacket(new CommandNetworkTest(new byte[] { 5 })));
+                server.Read(buffer, 0, 1);
             }
+
+            Assert.True(SpinWait.SpinUntil(() => !client.IsConnected, Timeout));
+            Assert.True(client.WasConnectionDropped);
         }
 
         [Fact]
@@ -240,14 +252,18 @@ namespace BelnoFen.Tests.Library
         {
             using (var server = new StandInMasterServer(Global.Logger))
             {
-                var client = new MasterServerClient(Global.NetworkCommandBinder, Global.Logger, "BelnoFen.Tests", 3)
+                // the connecting thread is held after the connect, before the master client marks
+                // itself connected, so the server's encryption request is answered in that window
+                var ready = new ManualResetEventSlim();
+                var log = new ListLogger();
+                log.NewLogEntry += e => { if (e.Message.Contains("established successfully")) ready.Wait(Timeout); };
+                var client = new MasterServerClient(Global.NetworkCommandBinder, log, "BelnoFen.Tests", 3)
                              {
                                  IsPreferTCP = true,
                                  ServerHost = "127.0.0.1",
                                  ServerPort = server.Start(0)
                              };
-                var isReady = false;
-                client.Ready += () => isReady = true;
+                client.Ready += ready.Set;
                 client.ConnectAsync();
                 client.Send(new CommandMasterRegisterPublicServer("Test server", "test_game", "1.2", "game.lan", 27015, new string[0]));
                 client.Send(new CommandMasterGetPublicServersList("test_game"));
@@ -259,7 +275,7 @@ namespace BelnoFen.Tests.Library
                 client.Send(new CommandMasterSteamRegisterNewUser());
 
                 var received = Poll(client.PopReceivedCommands, 7, TimeSpan.FromSeconds(20));
-                Assert.True(isReady);
+                Assert.True(ready.IsSet);
                 var list = Assert.IsType<CommandMasterGetPublicServersListResult>(received[0]);
                 Assert.Equal("Test server game.lan 27015", string.Join(" ", list.Servers.Select(s => $"{s.Title} {s.Hostname} {s.Port}")));
                 Assert.True(Assert.IsType<CommandMasterSetUserGameStatsResult>(received[1]).IsSuccess);

@@ -125,17 +125,21 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
                 }
 
                 // A cancel is checked before the socket result, so a cancelled attempt reports a
-                // cancel rather than a socket error.
+                // cancel rather than a socket error; either closes the socket, as a timeout does.
                 if (!this.IsConnecting)
                 {
+                    this.clientSocket.Close();
                     throw new OperationCanceledException("Connection cancelled");
                 }
 
                 // OnDisconnecting writes ConnectionAborted into this field during a connect, so an
-                // abort also ends up in this exception.
+                // abort also ends up in this exception; it is read before the close, which ends a
+                // connect still pending with its own error.
                 if (this.connectEventArgs.SocketError != SocketError.Success)
                 {
-                    throw new SocketException((int)this.connectEventArgs.SocketError);
+                    var socketError = this.connectEventArgs.SocketError;
+                    this.clientSocket.Close();
+                    throw new SocketException((int)socketError);
                 }
 
                 var connection = new TSocketConnection();
@@ -197,7 +201,7 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
 
                 // Only a connected socket is shut down in both directions and then closed with a
                 // one-second timeout for unsent data; a failed Shutdown is ignored so Close still
-                // runs.
+                // runs. A socket the peer has already dropped is just closed.
                 if (socket.Connected)
                 {
                     try
@@ -212,6 +216,10 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
                     {
                         socket.Close(1000);
                     }
+                }
+                else
+                {
+                    socket.Close();
                 }
             }
             catch (Exception ex)
@@ -254,7 +262,7 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
             try
             {
                 // A synchronous completion does not raise Completed, so the handler is called here
-                // to free the buffer and reopen the gate.
+                // to free the buffer and reopen the gate; a send that throws does the same below.
                 if (!localConnection.Socket.SendAsync(this.sendEventArgs))
                 {
                     this.SendCompletedHandler(this, this.sendEventArgs);
@@ -263,10 +271,12 @@ namespace BelnoFen.GameEngine.Common.Network.TCP
             catch (SocketException ex)
             {
                 this.Logger.Write("Socket exception: " + ex.SocketErrorCode, LogSeverity.Warning);
+                this.SendCompletedHandler(this, this.sendEventArgs);
             }
             catch (Exception ex)
             {
                 this.Logger.WriteException(ex, "Network exception", localConnection);
+                this.SendCompletedHandler(this, this.sendEventArgs);
             }
         }
 
