@@ -195,8 +195,10 @@ namespace BelnoFen.GameEngine.Common.Xml
             finally
             {
                 // Reset after every file, whether it succeeded or failed, so the next file does
-                // not inherit a stale element.
+                // not inherit a stale element or the messages of a file that threw.
                 XElementWrapper.LastCheckedElement = null;
+                tempErrorsList?.Clear();
+                tempWarningsList?.Clear();
             }
         }
 
