@@ -86,6 +86,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
                     || WillReleaseLockedFile(pathTo))
                 {
                     CopyFile(pathFrom, pathTo, overwrite);
+                    return;
                 }
 
                 throw;
