@@ -164,9 +164,18 @@ namespace BelnoFen.GameEngine.Common.Extensions
 
             var buffer = new byte[DefaultBufferSize];
             int read;
-            while ((read = inputStream.Read(buffer, 0, buffer.Length)) != 0)
+            try
             {
-                stream.Write(buffer, 0, read);
+                while ((read = inputStream.Read(buffer, 0, buffer.Length)) != 0)
+                {
+                    stream.Write(buffer, 0, read);
+                }
+            }
+            catch
+            {
+                // A failed read gives the pooled stream back before the error goes on.
+                bufferMemoryStream.Dispose();
+                throw;
             }
 
             return bufferMemoryStream;
