@@ -435,6 +435,7 @@ namespace BelnoFen.GameEngine.Common.Mods
                                 AddWarning(
                                     "Extra Core Mod will be removed from Mods Config (only one Core Mod allowed): "
                                     + obsoleteMod.ModId);
+                                modsToInclude.Remove(obsoleteMod);
                             }
                             else
                             {

@@ -62,7 +62,9 @@ namespace BelnoFen.Tests.Library
             ModsCatalog.Init();
             // The deleted mod folder's I/O error is logged with its stack trace before the repair.
             var deleted = $"<unpacked_mod><mod_id>gone_1.0</mod_id><path>{this.folder["dynamic/Mods/gone"]}</path></unpacked_mod>";
-            File.WriteAllText(PathHelper.ModsConfigFilePath, $"<mods><mod>core_1.0</mod><mod>missing_1.0</mod>{deleted}<mod>packmod_0.9</mod></mods>");
+            // A second core mod, from a folder, is left out of the repaired config.
+            var secondCore = $"<unpacked_mod><mod_id>foldermod_1.0</mod_id><is_core_mod>1</is_core_mod><path>{this.folder["dynamic/Mods/foldermod"]}</path></unpacked_mod>";
+            File.WriteAllText(PathHelper.ModsConfigFilePath, $"<mods><mod>core_1.0</mod><mod>missing_1.0</mod>{deleted}{secondCore}<mod>packmod_0.9</mod></mods>");
 
             var mods = ModsCatalog.GetModsFromConfig(AllTypes, out _, false);
 
