@@ -427,7 +427,7 @@ namespace BelnoFen.GameEngine.Common.Mods
                     {
                         modsToInclude.Add(obsoleteMod);
                         // The first unpacked core entry becomes the core mod, with its description
-                        // taken from the catalog by the config's id.
+                        // read from its folder, as the catalog may not hold it by the config's id.
                         if (obsoleteMod.IsUnpackedCoreMode)
                         {
                             if (coreMod != null)
@@ -439,7 +439,7 @@ namespace BelnoFen.GameEngine.Common.Mods
                             }
                             else
                             {
-                                coreMod = Catalog[obsoleteMod.ModId];
+                                coreMod = LoadModDescription(obsoleteMod.FullPath, true, out _);
                             }
                             continue;
                         }

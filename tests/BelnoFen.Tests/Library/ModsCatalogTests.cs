@@ -75,6 +75,19 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
+        public void AnUnpackedCoreModWithANewerHeaderStaysTheCoreOnRepair()
+        {
+            ModsCatalog.Init();
+            var folderCore = $"<unpacked_mod><mod_id>foldermod_0.9</mod_id><is_core_mod>1</is_core_mod><path>{this.folder["dynamic/Mods/foldermod"]}</path></unpacked_mod>";
+            File.WriteAllText(PathHelper.ModsConfigFilePath, $"<mods>{folderCore}<mod>missing_1.0</mod></mods>");
+
+            var mods = ModsCatalog.GetModsFromConfig(AllTypes, out var coreMod, false);
+
+            Assert.Equal("foldermod", coreMod.Id);
+            Assert.Equal(new[] { "foldermod" }, mods.Select(m => m.Id));
+        }
+
+        [Fact]
         public void WithoutACoreModNoConfigCanBeMade()
         {
             File.Delete(this.folder["static/Core/core.cpk"]);
