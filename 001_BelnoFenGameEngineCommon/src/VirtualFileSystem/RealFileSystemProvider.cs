@@ -468,7 +468,8 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
         /// <summary>
         /// The event's FileWatcherPath is the mod key. A record is queued only when
         /// needRegenerateFilesList ends true. Deleted records carry only the old file, Created
-        /// records only the current one, and Renamed records both, queued when the add succeeds.
+        /// records only the current one, and Renamed records both, queued when the delete or the
+        /// add succeeds, so a rename to an ignored name is reported with the old file alone.
         /// Changed updates the existing VirtualFile in place, so holders of it see the new size and
         /// time.
         /// </summary>
@@ -494,8 +495,8 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
                         break;
 
                     case RealFileChangedArgs.FileChangeType.Renamed:
-                        this.InternalDeleteFile(e.FullPathOld, modName, out virtualFileOld);
-                        needRegenerateFilesList = this.InternalAddFile(e.FullPathCurrent, modName, out virtualFileCurrent);
+                        needRegenerateFilesList = this.InternalDeleteFile(e.FullPathOld, modName, out virtualFileOld);
+                        needRegenerateFilesList |= this.InternalAddFile(e.FullPathCurrent, modName, out virtualFileCurrent);
                         break;
 
                     case RealFileChangedArgs.FileChangeType.Changed:
