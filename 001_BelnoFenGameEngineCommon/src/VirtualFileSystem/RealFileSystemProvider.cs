@@ -508,7 +508,7 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
                         if (!string.IsNullOrEmpty(changedFileVirtualPath))
                         {
                             virtualFileOld = null;
-                            virtualFileCurrent = this.GetFile(changedFileVirtualPath);
+                            virtualFileCurrent = this.FindModFile(modName, changedFileVirtualPath);
                             if (!this.UpdateVirtualFile(virtualFileCurrent))
                             {
                                 // file is deleted
