@@ -143,6 +143,8 @@ namespace BelnoFen.GameEngine.Common.Mods
                             mod.IsCoremod = modEntry.IsUnpackedCoreMode;
                             if (mod.IsCoremod)
                             {
+                                // A second core mod triggers a repair, as for plain entries below.
+                                recoverRequired |= coreMod != null;
                                 coreMod = mod;
                             }
 

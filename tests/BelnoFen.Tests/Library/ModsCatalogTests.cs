@@ -75,6 +75,19 @@ namespace BelnoFen.Tests.Library
         }
 
         [Fact]
+        public void ASecondCoreModFromAFolderIsRepairedAway()
+        {
+            ModsCatalog.Init();
+            var secondCore = $"<unpacked_mod><mod_id>foldermod_1.0</mod_id><is_core_mod>1</is_core_mod><path>{this.folder["dynamic/Mods/foldermod"]}</path></unpacked_mod>";
+            File.WriteAllText(PathHelper.ModsConfigFilePath, $"<mods><mod>core_1.0</mod>{secondCore}</mods>");
+
+            var mods = ModsCatalog.GetModsFromConfig(AllTypes, out var coreMod, false);
+
+            Assert.Equal("core", coreMod.Id);
+            Assert.Equal(new[] { "core" }, mods.Select(m => m.Id));
+        }
+
+        [Fact]
         public void AnUnpackedCoreModWithANewerHeaderStaysTheCoreOnRepair()
         {
             ModsCatalog.Init();
