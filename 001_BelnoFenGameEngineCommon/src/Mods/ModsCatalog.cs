@@ -143,6 +143,8 @@ namespace BelnoFen.GameEngine.Common.Mods
                             mod.IsCoremod = modEntry.IsUnpackedCoreMode;
                             if (mod.IsCoremod)
                             {
+                                // A second core mod triggers a repair, as for plain entries below.
+                                recoverRequired |= coreMod != null;
                                 coreMod = mod;
                             }
 
@@ -427,7 +429,7 @@ namespace BelnoFen.GameEngine.Common.Mods
                     {
                         modsToInclude.Add(obsoleteMod);
                         // The first unpacked core entry becomes the core mod, with its description
-                        // taken from the catalog by the config's id.
+                        // read from its folder, as the catalog may not hold it by the config's id.
                         if (obsoleteMod.IsUnpackedCoreMode)
                         {
                             if (coreMod != null)
@@ -435,10 +437,11 @@ namespace BelnoFen.GameEngine.Common.Mods
                                 AddWarning(
                                     "Extra Core Mod will be removed from Mods Config (only one Core Mod allowed): "
                                     + obsoleteMod.ModId);
+                                modsToInclude.Remove(obsoleteMod);
                             }
                             else
                             {
-                                coreMod = Catalog[obsoleteMod.ModId];
+                                coreMod = LoadModDescription(obsoleteMod.FullPath, true, out _);
                             }
                             continue;
                         }
