@@ -3,7 +3,7 @@
  * date. Before each write it builds the file name for the current time, and when that differs from
  * the name stored at open it closes the stream and opens the new day's file. Each line holds the
  * timestamp, the connection address and the message, with no severity tag. A failed write reopens
- * the file and retries; a failed reopen is reported on the console and through OnFail.
+ * the file and retries once; a failed reopen is reported on the console and through OnFail.
  */
 namespace BelnoFen.GameEngine.Common.Logging
 {
@@ -69,8 +69,8 @@ namespace BelnoFen.GameEngine.Common.Logging
             var data =
                 $"{dateTimeString}: {networkConnectionAddress}: {message}{Environment.NewLine}";
             var dataBytes = Encoding.GetBytes(data);
-            // On a write error the stream is rebuilt and the same message is written again; if
-            // reopening fails, the message is dropped.
+            // On a write error the stream is rebuilt and the same bytes are written once more; if
+            // reopening or that second write fails, the message is dropped.
             try
             {
                 this.logFile.Write(dataBytes, 0, dataBytes.Length);
@@ -79,7 +79,14 @@ namespace BelnoFen.GameEngine.Common.Logging
             {
                 if (this.ReconnectLogFile())
                 {
-                    this.WriteInternal(message, date, severity, networkConnectionAddress);
+                    try
+                    {
+                        this.logFile.Write(dataBytes, 0, dataBytes.Length);
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
             }
         }

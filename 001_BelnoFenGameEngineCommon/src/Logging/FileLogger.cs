@@ -3,8 +3,8 @@
  * the open time inserted. The constructor opens the file, which at once writes a line giving the
  * local UTC offset, then starts a thread-pool timer that flushes the stream periodically. Every
  * write uses the shared BaseLogger layout. When a write throws, the stream is closed, a file is
- * opened under a freshly computed name and the message is retried. Only opening is guarded by the
- * lock.
+ * opened under a freshly computed name and the formatted line is written once more. Only opening is
+ * guarded by the lock.
  */
 namespace BelnoFen.GameEngine.Common.Logging
 {
@@ -119,7 +119,20 @@ namespace BelnoFen.GameEngine.Common.Logging
             {
                 if (this.ReconnectLogFile())
                 {
-                    this.WriteInternal(message, date, severity, networkConnectionAddress);
+                    // The line formatted above is written once more; if that fails too, it is
+                    // dropped.
+                    try
+                    {
+                        this.logFile.Write(data, 0, data.Length);
+                        if (this.isInstantFlush)
+                        {
+                            this.logFile.Flush();
+                        }
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BelnoFen.GameEngine.Common;
 using BelnoFen.GameEngine.Common.ErrorHandling;
 using BelnoFen.GameEngine.Common.Logging;
@@ -40,6 +41,24 @@ namespace BelnoFen.Tests.Library
             Assert.Contains("stack trace", lines[3]);
             Assert.DoesNotContain(lines, l => l.Contains("hidden debug"));
             Assert.EndsWith("[IMP] Log file closed", lines.Last());
+        }
+
+        [Fact]
+        public void FileLoggersDropALineTheFullDiskStillRefusesAfterReopening()
+        {
+            using (var folder = new TempFolder())
+            {
+                var chatPath = folder[
+                    GameInfoProvider.GameName + "_Server_Chat_" + DateTime.Now.ToString(ChatFileLogger.DateTimeFormat) + ".log"];
+                // Longer than the stream's buffer, so it goes to the disk at once.
+                var line = new string('x', 600);
+                ChatFileLogger chat = null;
+                Assert.True(EndsOnAFullDisk(chatPath, () => (chat = new ChatFileLogger(folder.Root)).Write(line)));
+                // Once the disk has room, a failing write reopens the file and the line goes in.
+                chat.Write("after " + line);
+                chat.Dispose();
+                Assert.Contains("after", File.ReadAllText(chatPath));
+            }
         }
 
         [Fact]
@@ -137,6 +156,49 @@ namespace BelnoFen.Tests.Library
         public void CrashListenerLogsAnUnhandledException()
         {
             Assert.Equal("True False True", FreshDomain.Run(RaiseUnhandledException));
+        }
+
+        /// <summary>
+        /// Runs the body on a thread with a deep stack while the file at path stands at the file
+        /// system's size limit: it opens for appending, but every write to it fails, as on a full
+        /// disk. Tells whether the body ended within two seconds; if not, the file is emptied, so that
+        /// a stream opened on it anew takes writes and the body unwinds.
+        /// </summary>
+        private static bool EndsOnAFullDisk(string path, Action body)
+        {
+            using (var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+            {
+                try
+                {
+                    file.SetLength(long.MaxValue);
+                }
+                catch (IOException)
+                {
+                    // ext4 with 4 KB blocks
+                    file.SetLength((1L << 44) - 4096);
+                }
+
+                Exception failure = null;
+                var thread = new Thread(
+                    () =>
+                    {
+                        try
+                        {
+                            body();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                    },
+                    256 << 20);
+                thread.Start();
+                var ended = thread.Join(2000);
+                file.SetLength(0);
+                thread.Join();
+                Assert.Null(failure);
+                return ended;
+            }
         }
 
         private static void RaiseUnhandledException()
