@@ -117,7 +117,9 @@ namespace BelnoFen.GameEngine.Common.Logging
             }
             catch (Exception)
             {
-                if (this.ReconnectLogFile())
+                // The header line of a file being opened (under the lock) is dropped when it fails;
+                // reopening for it would write it, fail and reopen again without end.
+                if (!Monitor.IsEntered(this.logFileLock) && this.ReconnectLogFile())
                 {
                     // The line formatted above is written once more; if that fails too, it is
                     // dropped.
@@ -175,7 +177,7 @@ namespace BelnoFen.GameEngine.Common.Logging
                     false);
                 var now = DateTime.Now;
                 // Every newly opened file, including one reopened after a failure, starts with
-                // this header line giving the local offset from UTC.
+                // this header line giving the local offset from UTC, unless writing it fails.
                 this.WriteInternal(
                     new AutoStringBuilder("Log file opened. Time UTC offset is: ")
                         .Append(TimeZone.CurrentTimeZone.GetUtcOffset(now).ToString()),

@@ -58,6 +58,14 @@ namespace BelnoFen.Tests.Library
                 chat.Write("after " + line);
                 chat.Dispose();
                 Assert.Contains("after", File.ReadAllText(chatPath));
+
+                // The file logger's reopen writes a header line, which fails as well.
+                FileLogger logger = null;
+                Assert.True(
+                    EndsOnAFullDisk(folder["server.log"], () => (logger = new FileLogger(folder.Root, "server.log")).Write(line)));
+                logger.Write("after " + line);
+                logger.Dispose();
+                Assert.Contains("after", File.ReadAllText(folder["server.log"]));
             }
         }
 
