@@ -55,7 +55,9 @@ namespace BelnoFen.GameEngine.Common.Logging
             }
             else
             {
-                frames = stackTrace.GetFrames();
+                // An exception that was never thrown has no frames, for which .NET Framework gives
+                // null.
+                frames = stackTrace.GetFrames() ?? new StackFrame[0];
             }
 
             for (var i = startFrame; i < frames.Length; i++)
