@@ -321,6 +321,12 @@ namespace BelnoFen.GameEngine.Common.Threading
                         return false;
                     }
 
+                    // As in ThreadCycle, the permit may be one that ClearTasks left behind.
+                    if (this.queuedTasks.Count == 0)
+                    {
+                        return true;
+                    }
+
                     currentTask = this.queuedTasks.Dequeue();
                     // The task is added to the running list in the same locked step as the
                     // dequeue, so ClearTasks always sees it either queued or running.
