@@ -9,6 +9,7 @@
 namespace BelnoFen.GameEngine.Common.Threading
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Threading;
@@ -74,10 +75,11 @@ namespace BelnoFen.GameEngine.Common.Threading
         private int tasksRemains;
 
         /// <summary>
-        /// Thread -> CustomThreadPool
+        /// Thread -> CustomThreadPool; concurrent, because a pool made on one thread adds to it
+        /// while the workers of other pools read it.
         /// </summary>
-        private static readonly Dictionary<Thread, CustomThreadPool> threadBindingToThreadPoolDictionary
-            = new Dictionary<Thread, CustomThreadPool>();
+        private static readonly ConcurrentDictionary<Thread, CustomThreadPool> threadBindingToThreadPoolDictionary
+            = new ConcurrentDictionary<Thread, CustomThreadPool>();
 
         /// <summary>
         /// Initializes a new instance of the CustomThreadPool class
