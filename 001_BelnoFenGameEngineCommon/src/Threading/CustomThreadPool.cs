@@ -4,7 +4,8 @@
  * task from the queue to the running list under tasksSyncRoot, and runs it through ProcessTask.
  * Setting the stop event makes blocked workers leave their loop. The queue, the running list and
  * tasksRemains are shared across threads and are only changed under tasksSyncRoot. A static map
- * from thread to pool lets code find the pool that owns the current thread.
+ * from thread to pool lets code find the pool that owns the current thread; a worker leaves it when
+ * its cycle ends.
  */
 namespace BelnoFen.GameEngine.Common.Threading
 {
@@ -520,6 +521,10 @@ namespace BelnoFen.GameEngine.Common.Threading
                         this.tasksRemains--;
                     }
                 }
+
+                // An ended worker leaves the static map, so neither it nor its pool stays
+                // referenced from there.
+                threadBindingToThreadPoolDictionary.TryRemove(Thread.CurrentThread, out _);
             }
         }
 
