@@ -3,8 +3,8 @@
  * the open time inserted. The constructor opens the file, which at once writes a line giving the
  * local UTC offset, then starts a thread-pool timer that flushes the stream periodically. Every
  * write uses the shared BaseLogger layout. When a write throws, the stream is closed, a file is
- * opened under a freshly computed name and the message is retried. Only opening is guarded by the
- * lock.
+ * opened under a freshly computed name and the formatted line is written once more. Only opening is
+ * guarded by the lock.
  */
 namespace BelnoFen.GameEngine.Common.Logging
 {
@@ -117,9 +117,24 @@ namespace BelnoFen.GameEngine.Common.Logging
             }
             catch (Exception)
             {
-                if (this.ReconnectLogFile())
+                // The header line of a file being opened (under the lock) is dropped when it fails;
+                // reopening for it would write it, fail and reopen again without end.
+                if (!Monitor.IsEntered(this.logFileLock) && this.ReconnectLogFile())
                 {
-                    this.WriteInternal(message, date, severity, networkConnectionAddress);
+                    // The line formatted above is written once more; if that fails too, it is
+                    // dropped.
+                    try
+                    {
+                        this.logFile.Write(data, 0, data.Length);
+                        if (this.isInstantFlush)
+                        {
+                            this.logFile.Flush();
+                        }
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
             }
         }
@@ -162,7 +177,7 @@ namespace BelnoFen.GameEngine.Common.Logging
                     false);
                 var now = DateTime.Now;
                 // Every newly opened file, including one reopened after a failure, starts with
-                // this header line giving the local offset from UTC.
+                // this header line giving the local offset from UTC, unless writing it fails.
                 this.WriteInternal(
                     new AutoStringBuilder("Log file opened. Time UTC offset is: ")
                         .Append(TimeZone.CurrentTimeZone.GetUtcOffset(now).ToString()),

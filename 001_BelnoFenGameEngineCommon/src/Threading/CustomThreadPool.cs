@@ -4,11 +4,13 @@
  * task from the queue to the running list under tasksSyncRoot, and runs it through ProcessTask.
  * Setting the stop event makes blocked workers leave their loop. The queue, the running list and
  * tasksRemains are shared across threads and are only changed under tasksSyncRoot. A static map
- * from thread to pool lets code find the pool that owns the current thread.
+ * from thread to pool lets code find the pool that owns the current thread; a worker leaves it when
+ * its cycle ends.
  */
 namespace BelnoFen.GameEngine.Common.Threading
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Threading;
@@ -74,10 +76,11 @@ namespace BelnoFen.GameEngine.Common.Threading
         private int tasksRemains;
 
         /// <summary>
-        /// Thread -> CustomThreadPool
+        /// Thread -> CustomThreadPool; concurrent, because a pool made on one thread adds to it
+        /// while the workers of other pools read it.
         /// </summary>
-        private static readonly Dictionary<Thread, CustomThreadPool> threadBindingToThreadPoolDictionary
-            = new Dictionary<Thread, CustomThreadPool>();
+        private static readonly ConcurrentDictionary<Thread, CustomThreadPool> threadBindingToThreadPoolDictionary
+            = new ConcurrentDictionary<Thread, CustomThreadPool>();
 
         /// <summary>
         /// Initializes a new instance of the CustomThreadPool class
@@ -321,6 +324,12 @@ namespace BelnoFen.GameEngine.Common.Threading
                         return false;
                     }
 
+                    // As in ThreadCycle, the permit may be one that ClearTasks left behind.
+                    if (this.queuedTasks.Count == 0)
+                    {
+                        return true;
+                    }
+
                     currentTask = this.queuedTasks.Dequeue();
                     // The task is added to the running list in the same locked step as the
                     // dequeue, so ClearTasks always sees it either queued or running.
@@ -512,6 +521,10 @@ namespace BelnoFen.GameEngine.Common.Threading
                         this.tasksRemains--;
                     }
                 }
+
+                // An ended worker leaves the static map, so neither it nor its pool stays
+                // referenced from there.
+                threadBindingToThreadPoolDictionary.TryRemove(Thread.CurrentThread, out _);
             }
         }
 
