@@ -113,8 +113,7 @@ namespace BelnoFen.ModsLocalizationUtility.Controls
                 return null;
             }
 
-            var result = dialog.SelectedLanguages;
-            return result;
+            return dialog.SelectedLanguages;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -255,7 +255,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
 
             foreach (var localizationEntry in localizationEntries)
             {
-                if ((localizationEntry.Variable as XmlLocalizableVariable) is XmlLocalizableVariable variable)
+                if (localizationEntry.Variable is XmlLocalizableVariable variable)
                 {
                     var node = ((IEnumerable)doc.XPathEvaluate(variable.XPath)).Cast<XElement>().FirstOrDefault();
                     // The element found by the variable's XPath receives the $ key itself, not the

@@ -45,8 +45,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers
                 }
 
                 // select folder with explorer
-                var directoryPath = folderRoot;
-                var dialog = new FolderSelectDialog { InitialDirectory = directoryPath };
+                var dialog = new FolderSelectDialog { InitialDirectory = folderRoot };
                 if (!dialog.ShowDialog())
                 {
                     return false;

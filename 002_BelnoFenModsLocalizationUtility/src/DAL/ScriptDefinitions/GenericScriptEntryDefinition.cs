@@ -42,19 +42,18 @@ namespace BelnoFen.ModsLocalizationUtility.DAL.ScriptDefinitions
             if (!isValueString)
             {
                 // insert id
-                var valueLocal = value;
                 // An id already collected is kept from its first occurrence; later uses are
                 // ignored.
-                if (variables.ContainsKey(valueLocal))
+                if (variables.ContainsKey(value))
                 {
                     return;
                 }
 
                 variables.Add(
-                    valueLocal,
+                    value,
                     new JavascriptLocalizableVariable(
                         Token,
-                        valueLocal,
+                        value,
                         lineNumber,
                         filePosition,
                         parameters,
