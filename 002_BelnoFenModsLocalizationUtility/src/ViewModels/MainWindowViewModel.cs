@@ -393,8 +393,8 @@ namespace BelnoFen.ModsLocalizationUtility.ViewModels
                 // Unsaved edits are offered for saving first, and export goes ahead only if saving
                 // did not fail. Declining the save, or having nothing to save, also returns true,
                 // so the mod is then built from the files as they are on disk.
-                var here = this.CommandSaveAction(false);
-                if (here)
+                var result = this.CommandSaveAction(false);
+                if (result)
                 {
                     LocalizationModExportUtility.Export(this.FolderPathCoreData);
                 }

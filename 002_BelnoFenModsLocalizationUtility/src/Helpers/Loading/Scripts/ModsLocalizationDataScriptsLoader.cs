@@ -197,9 +197,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts
                             break;
                         }
 
-                        // Despite its name, this holds where the token starts, not where the "("
-                        // is.
-                        var openingBraceIndex = entrySearchFromIndex;
+                        var tokenStartIndex = entrySearchFromIndex;
 
                         // Moving past "(" makes the next search continue after this call.
                         entrySearchFromIndex += findString.Length;
@@ -216,7 +214,7 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts
                         try
                         {
                             scriptEntryDefinition.Parse(entryLineIndex,
-                                                        openingBraceIndex,
+                                                        tokenStartIndex,
                                                         file.Substring(entrySearchFromIndex, entryValuesCount),
                                                         resultFile);
                         }
@@ -259,28 +257,28 @@ namespace BelnoFen.ModsLocalizationUtility.Helpers.Loading.Scripts
 
             var result = new List<FileLocalizationData>();
 
-            var filesPathsWithoutExtensions = onlyFromPaths.SelectMany(
-                                                               p => DirectoryHelper.GetFiles(p,
-                                                                                             "*.js",
-                                                                                             SearchOption.AllDirectories))
-                                                           .Select(p => p.Replace(@"\", "/"));
+            var scriptFilePaths = onlyFromPaths.SelectMany(
+                                             p => DirectoryHelper.GetFiles(p,
+                                                                           "*.js",
+                                                                           SearchOption.AllDirectories))
+                                         .Select(p => p.Replace(@"\", "/"));
 
-            foreach (var scriptPathWithoutExtension in filesPathsWithoutExtensions)
+            foreach (var scriptFilePath in scriptFilePaths)
             {
-                var directoryPath = Path.GetDirectoryName(scriptPathWithoutExtension);
-                var xmlFilePathLocalizationDirectory = Path.Combine(directoryPath, "localization");
-                var xmlFileWithoutExt = Path.GetFileNameWithoutExtension(scriptPathWithoutExtension);
+                var directoryPath = Path.GetDirectoryName(scriptFilePath);
+                var localizationDirectoryPath = Path.Combine(directoryPath, "localization");
+                var scriptFileWithoutExt = Path.GetFileNameWithoutExtension(scriptFilePath);
 
                 // A text file belongs to a script when it has the script's base name and its path
                 // starts, by ordinal prefix, with the script's "localization" folder. That
                 // includes any depth and any folder name merely starting with "localization". Two
                 // matches for one language make ToDictionary throw.
                 var localizationFilesDictionary = localizationFiles.Where(
-                                                                       locFile => locFile.LocalizableFileName == xmlFileWithoutExt
-                                                                                  && locFile.FilePath.StartsWith(xmlFilePathLocalizationDirectory, StringComparison.Ordinal))
+                                                                       locFile => locFile.LocalizableFileName == scriptFileWithoutExt
+                                                                                  && locFile.FilePath.StartsWith(localizationDirectoryPath, StringComparison.Ordinal))
                                                                    .ToDictionary(l => l.Language);
 
-                result.Add(new FileLocalizationData(scriptPathWithoutExtension, localizationFilesDictionary, FileType.JavaScript));
+                result.Add(new FileLocalizationData(scriptFilePath, localizationFilesDictionary, FileType.JavaScript));
             }
 
             // Localization and script calls are loaded only after every script has been
