@@ -13,7 +13,6 @@ using System.Text;
 using BelnoFen.GameEngine.Common.ConsoleCommands.Exceptions;
 using BelnoFen.GameEngine.Common.Extensions;
 using BelnoFen.GameEngine.Common.Logging;
-using BelnoFen.GameEngine.Common.Primitives;
 
 namespace BelnoFen.GameEngine.Common.ConsoleCommands
 {
@@ -77,7 +76,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
             if (!this.commandsDictionary.TryGetValue(commandName, out command))
             {
                 Global.Logger.Write(
-                    (AutoStringBuilder)("Unknown command: " + commandName),
+                    "Unknown command: " + commandName,
                     LogSeverity.Error,
                     null,
                     false);
@@ -93,7 +92,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
                     || firstArgument == "--help")
                 {
                     Global.Logger.Write(
-                        (AutoStringBuilder)$"Command: {string.Join("|", command.NameAliases)}{Environment.NewLine}Description: {command.Description}.{Environment.NewLine}Args: {command.ArgsFormat}",
+                        $"Command: {string.Join("|", command.NameAliases)}{Environment.NewLine}Description: {command.Description}.{Environment.NewLine}Args: {command.ArgsFormat}",
                         LogSeverity.Info,
                         null,
                         false);
@@ -111,7 +110,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
             catch (ConsoleCommandParsingException)
             {
                 Global.Logger.Write(
-                    (AutoStringBuilder)("Wrong syntax. Proper syntax is: " + command.ArgsFormat),
+                    "Wrong syntax. Proper syntax is: " + command.ArgsFormat,
                     LogSeverity.Error,
                     null,
                     false);
@@ -119,7 +118,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
             catch (ConsoleCommandExecutionException ex)
             {
                 Global.Logger.Write(
-                    (AutoStringBuilder)("Error: " + ex.Message),
+                    "Error: " + ex.Message,
                     LogSeverity.Error,
                     null,
                     false);
@@ -127,7 +126,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
             catch (Exception ex)
             {
                 Global.Logger.Write(
-                    (AutoStringBuilder)("Fatal error: " + ex.Message),
+                    "Fatal error: " + ex.Message,
                     LogSeverity.Error,
                     null,
                     false);
@@ -236,7 +235,7 @@ namespace BelnoFen.GameEngine.Common.ConsoleCommands
             }
 
             // The whole listing goes out as a single log entry at Important severity.
-            Global.Logger.Write((AutoStringBuilder)sb.ToString(), LogSeverity.Important, null, false);
+            Global.Logger.Write(sb.ToString(), LogSeverity.Important, null, false);
         }
     }
 }
