@@ -68,10 +68,10 @@ namespace BelnoFen.GameEngine.Common.Commands
 
         public static object GetCommandName(ushort commandNameId)
         {
-            object types;
-            if (AllCommandNamesDictionary.TryGetValue(commandNameId, out types))
+            object commandName;
+            if (AllCommandNamesDictionary.TryGetValue(commandNameId, out commandName))
             {
-                return types;
+                return commandName;
             }
 
             // A number with no registered member throws, so an unrecognised command id cannot be

@@ -515,19 +515,19 @@ namespace BelnoFen.GameEngine.Common.Config
         /// Does nothing for a key with no default. A temporary override for the key is kept, so it
         /// still wins in GetSetting.
         /// </summary>
-        public void SetSettingToDefault(object eval)
+        public void SetSettingToDefault(object settingName)
         {
-            if (!this.DefaultSettings.ContainsKey(eval))
+            if (!this.DefaultSettings.ContainsKey(settingName))
             {
                 return;
             }
 
-            if (this.Settings.ContainsKey(eval))
+            if (this.Settings.ContainsKey(settingName))
             {
-                this.Settings.Remove(eval);
+                this.Settings.Remove(settingName);
             }
 
-            this.Settings.Add(eval, this.DefaultSettings[eval]);
+            this.Settings.Add(settingName, this.DefaultSettings[settingName]);
         }
 
         /// <summary>

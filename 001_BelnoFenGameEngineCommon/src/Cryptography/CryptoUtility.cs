@@ -34,12 +34,12 @@ namespace BelnoFen.GameEngine.Common.Cryptography
         {
             // The salt becomes UTF-16 bytes, and Rfc2898DeriveBytes rejects salts shorter than 8
             // bytes, so the salt needs at least 4 characters.
-            var rfc82 = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
-            var key = rfc82.GetBytes(algorithm.KeySize >> 3);
+            var deriveBytes = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
+            var key = deriveBytes.GetBytes(algorithm.KeySize >> 3);
             // Drawn after the key from the same byte stream: with a 256-bit key and a 128-bit
             // block, the first 32 bytes are the key and the next 16 the IV, so this order must
             // match Encrypt.
-            var iv = rfc82.GetBytes(algorithm.BlockSize >> 3);
+            var iv = deriveBytes.GetBytes(algorithm.BlockSize >> 3);
 
             using (var transform = algorithm.CreateDecryptor(key, iv))
             {
@@ -65,9 +65,9 @@ namespace BelnoFen.GameEngine.Common.Cryptography
             string password,
             string salt)
         {
-            var rfc82 = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
-            var key = rfc82.GetBytes(algorithm.KeySize >> 3);
-            var iv = rfc82.GetBytes(algorithm.BlockSize >> 3);
+            var deriveBytes = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
+            var key = deriveBytes.GetBytes(algorithm.KeySize >> 3);
+            var iv = deriveBytes.GetBytes(algorithm.BlockSize >> 3);
 
             using (var transform = algorithm.CreateEncryptor(key, iv))
             {
