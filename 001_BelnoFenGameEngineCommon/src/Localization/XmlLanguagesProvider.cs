@@ -29,8 +29,6 @@ namespace BelnoFen.GameEngine.Common.Localization
             out IList<string> err,
             out IList<string> warns)
         {
-            var xmlFilesProvider = this.xmlFilesProvider;
-
             err = new List<string>();
             warns = new List<string>();
 
@@ -38,7 +36,7 @@ namespace BelnoFen.GameEngine.Common.Localization
             // the fresh err and warns lists, and the definitions are returned as this provider's
             // list of objects.
             this.Languages = new XmlLanguagesDefinitionsParser(this, this.localizationDataFolderPath)
-                .Parse(xmlFilesProvider, err, warns);
+                .Parse(this.xmlFilesProvider, err, warns);
 
             return this.Languages.Values.Cast<BaseXmlObject>().ToList();
         }

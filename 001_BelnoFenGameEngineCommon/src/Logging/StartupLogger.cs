@@ -53,8 +53,7 @@ namespace BelnoFen.GameEngine.Common.Logging
         public TLogger Find<TLogger>()
             where TLogger : class, ILogger
         {
-            var matchedLogger = this as TLogger;
-            return matchedLogger;
+            return this as TLogger;
         }
 
         public bool IsShouldWrite(LogSeverity severity)

@@ -481,8 +481,7 @@ namespace BelnoFen.GameEngine.Common.MasterserverClient
         {
             var list = receivedCommands.ToList();
             list.RemoveAt(index);
-            receivedCommands = list.ToArray();
-            return receivedCommands;
+            return list.ToArray();
         }
 
         /// <summary>
