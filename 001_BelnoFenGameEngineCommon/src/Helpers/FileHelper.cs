@@ -422,7 +422,7 @@ namespace BelnoFen.GameEngine.Common.Helpers
             {
                 // Opens with a 128 KiB buffer; mode, access and sharing are passed through
                 // unchanged.
-                return new FileStream(path, mode, access, share, bufferSize: 128 * 1024);
+                return new FileStream(path, mode, access, share, bufferSize: Constants.FileOperationsBufferSize);
             }
             catch (UnauthorizedAccessException ex)
             {
