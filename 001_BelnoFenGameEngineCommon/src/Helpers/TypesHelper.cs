@@ -256,9 +256,9 @@ namespace BelnoFen.GameEngine.Common.Helpers
             while (type != typeof(object) && type != null)
             {
                 var methodsInfos = type.GetMethods(bindingFlags);
-                foreach (var fieldInfo in Enumerable.Reverse(methodsInfos))
+                foreach (var methodInfo in Enumerable.Reverse(methodsInfos))
                 {
-                    methods.Add(fieldInfo);
+                    methods.Add(methodInfo);
                 }
 
                 type = type.BaseType;

@@ -101,17 +101,15 @@ namespace BelnoFen.GameEngine.Common.Logging
                     stringBuilder.Append(".");
                     stringBuilder.Append(method.Name);
                     stringBuilder.Append("(");
-                    // Despite its name, the flag turns true after the first parameter, so commas
-                    // fall between names: (a, b, c).
-                    var firstParameter = false;
+                    var isAfterFirstParameter = false;
                     foreach (var param in method.GetParameters())
                     {
-                        if (firstParameter)
+                        if (isAfterFirstParameter)
                         {
                             stringBuilder.Append(", ");
                         }
 
-                        firstParameter = true;
+                        isAfterFirstParameter = true;
                         // Parameter names are listed, not values; the type name stands in when a
                         // name is missing.
                         stringBuilder.Append(string.IsNullOrEmpty(param.Name) ? param.ParameterType.Name : param.Name);
