@@ -126,7 +126,7 @@ namespace BelnoFen.GameEngine.Common.Xml
             }
 
             // el1 is not null
-            if (el2 == (XElementWrapper) null)
+            if (el2 == null)
             {
                 return false;
             }

@@ -142,8 +142,7 @@ namespace BelnoFen.GameEngine.Common.Xml
         {
             // Uses the global provider, not the one given to the constructor, so both must
             // normalize paths to the same form for lookups to hit the stored keys.
-            path = Global.FileSystemProvider.NormalizePath(path);
-            return path;
+            return Global.FileSystemProvider.NormalizePath(path);
         }
 
         /// <summary>
