@@ -231,10 +231,10 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
             char firstChar = virtualPath[0];
             // Tests the last path segment, so a hidden file inside a subfolder is caught even when
             // the path itself does not start with '.'.
-            char firstChar2 = Path.GetFileName(virtualPath)[0];
+            char fileNameFirstChar = Path.GetFileName(virtualPath)[0];
             return firstChar
                    == '.' // ignore unix hidden files
-                   || firstChar2
+                   || fileNameFirstChar
                    == '.' // ignore unix hidden files in subfolders
                    || virtualPath.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)
                    || virtualPath.EndsWith(".temp", StringComparison.OrdinalIgnoreCase)
@@ -301,13 +301,13 @@ namespace BelnoFen.GameEngine.Common.VirtualFileSystem
                     // VirtualFile's checksum.
                     var fileInfo = new FileInfo(filePathPair.Value);
                     long realFileSize = fileInfo.Length;
-                    string normalizedInPackFilePath = filePathPair.Key;
-                    var virtualFile = VirtualFile.CreateWithoutCrc(Path.GetFileName(normalizedInPackFilePath.Replace('/', Path.DirectorySeparatorChar)),
+                    string virtualPath = filePathPair.Key;
+                    var virtualFile = VirtualFile.CreateWithoutCrc(Path.GetFileName(virtualPath.Replace('/', Path.DirectorySeparatorChar)),
                                                                    folderName,
-                                                                   normalizedInPackFilePath,
+                                                                   virtualPath,
                                                                    (ulong)realFileSize,
                                                                    fileInfo.LastWriteTimeUtc);
-                    this.Files[normalizedInPackFilePath] = virtualFile;
+                    this.Files[virtualPath] = virtualFile;
                     filesList.Add(virtualFile);
                 }
 
