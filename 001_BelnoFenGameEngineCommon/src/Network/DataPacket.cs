@@ -124,16 +124,16 @@ namespace BelnoFen.GameEngine.Common.Network
             if (cryptoProvider is EmptyCryptoProvider && compressionProvider == null)
             {
                 // reading dataPacket header
-                var header = new CommandHeader(binaryData.Data, (int)size.SizeHeaderLength);
+                var header = new CommandHeader(binaryData.Data, size.SizeHeaderLength);
 
-                var bodyLength = (int)size.SizeWithoutLengthHeader - 4;
+                var bodyLength = (int)size.SizeWithoutLengthHeader - CommandHeader.Length;
                 if (bodyLength == 0)
                 {
                     return new DataPacket(header, ByteArraySegment.Empty, isShouldReturnBuffer: false);
                 }
 
                 var buffer = Global.BufferManager.TakeBuffer(bodyLength);
-                Buffer.BlockCopy(binaryData.Data, size.SizeHeaderLength + 4, buffer.Data, 0, bodyLength);
+                Buffer.BlockCopy(binaryData.Data, size.SizeHeaderLength + CommandHeader.Length, buffer.Data, 0, bodyLength);
                 return new DataPacket(header, buffer, isShouldReturnBuffer: true);
             }
 
@@ -201,7 +201,7 @@ namespace BelnoFen.GameEngine.Common.Network
             var commandHeader = new CommandHeader(decryptedData, 0);
 
             // 4. create data packet without resending of DataSize header
-            var commandDataClipped = decryptedData.Skip(4).ToArray();
+            var commandDataClipped = decryptedData.Skip(CommandHeader.Length).ToArray();
             return new DataPacket(
                 commandHeader,
                 new ByteArraySegment(commandDataClipped, commandDataClipped.Length),
@@ -289,7 +289,7 @@ namespace BelnoFen.GameEngine.Common.Network
 
         private void UpdateSize()
         {
-            this.Size = DataPacketSize.NewWithAddedSelfSize(4 + this.buffer.Length);
+            this.Size = DataPacketSize.NewWithAddedSelfSize(CommandHeader.Length + this.buffer.Length);
         }
 
         private void Write(
