@@ -19,9 +19,7 @@ namespace BelnoFen.GameEngine.Common.Paralell
             Action<int, TSource> action,
             int? desirableThreadsCount = null)
         {
-            var itemsToProcess = array;
-
-            int numberOfItems = itemsToProcess.Count;
+            int numberOfItems = array.Count;
             if (numberOfItems == 0)
             {
                 return;
@@ -40,17 +38,17 @@ namespace BelnoFen.GameEngine.Common.Paralell
             // so on down to 3, giving one item per thread.
             threadsCount++;
 
-            int denominatorItems;
+            int itemsPerThread;
             do
             {
                 threadsCount--; // process only with worker threads
-                denominatorItems = numberOfItems / threadsCount;
+                itemsPerThread = numberOfItems / threadsCount;
             }
-            while (denominatorItems < 1);
+            while (itemsPerThread < 1);
 
             // Items left over by the integer division go to the last thread. For 10 items on 4
             // threads, each thread gets 2 and the last gets 2 more, covering indices 6 to 9.
-            int remainingItems = numberOfItems - (denominatorItems * threadsCount);
+            int remainingItems = numberOfItems - (itemsPerThread * threadsCount);
 
             var threadHandles = new WaitHandle[threadsCount]; // Thread array for threads    
             for (int threadIndex = 0; threadIndex < threadsCount; threadIndex++)
@@ -58,7 +56,7 @@ namespace BelnoFen.GameEngine.Common.Paralell
                 // create a new event to indicate the thread ended
                 var threadResetEvent = new ManualResetEvent(false);
                 threadHandles[threadIndex] = threadResetEvent;
-                var itemsToProcessCount = denominatorItems;
+                var itemsToProcessCount = itemsPerThread;
                 if (threadIndex == (threadsCount - 1))
                 {
                     // add remainingItems to last thread
@@ -67,7 +65,7 @@ namespace BelnoFen.GameEngine.Common.Paralell
 
                 // These locals are declared inside the loop so each queued lambda captures its own
                 // range and event, not the values of the final iteration.
-                var skipCount = threadIndex * denominatorItems;
+                var skipCount = threadIndex * itemsPerThread;
 
                 Action<int, TSource> actionInternal = (index, obj) =>
                     {
@@ -88,7 +86,7 @@ namespace BelnoFen.GameEngine.Common.Paralell
 
                 ThreadPool.QueueUserWorkItem(
                     o =>
-                    StartForeach(itemsToProcess, skipCount, itemsToProcessCount, actionInternal, threadResetEvent));
+                    StartForeach(array, skipCount, itemsToProcessCount, actionInternal, threadResetEvent));
             }
 
             WaitHandle.WaitAll(threadHandles);
